@@ -286,13 +286,13 @@ namespace MELVANOR
         }
 
         /// <summary>
-        /// Decodes a ratio/threshold reply. The keys "doubleRatio" and "doubleThreshold" must match
+        /// Decodes a ratio/threshold reply. The keys "txtRatio" and "doubleThreshold" must match
         /// the control names used when storing from the UI.
         /// </summary>
         public void SetCompression(byte channel, int ratio, int threshold)
         {
             string tempStr = "";
-            UiInvoke(new Action(() => tempStr = "doubleRatio"));
+            UiInvoke(new Action(() => tempStr = "txtRatio"));
 
             WriteOutputString(string.Format("Process Channel {0} Compression Ratio/Threshold",
                 (channel + 1)));

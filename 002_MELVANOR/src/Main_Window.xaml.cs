@@ -75,9 +75,9 @@ namespace MELVANOR
                             UiInvoke(() =>
                             {
                                 WriteOutputString("Process Factory Reset Ack");
-                                UpdateFactorySettings();
+                                ResetGUI();
                                 EnableGUI();
-                                AmplifierGUIInit();
+                                RefreshChannels();
                                 StopBusyIndicator();
                                 if (!MessageBoxWrapper.IsOpen)
                                 {
@@ -372,6 +372,7 @@ namespace MELVANOR
                     // The location count is reset before polling starts again at the first
                     // channel.
                     activeSpeakerLocations = 0;
+                    pollingChannel = GetFirstChannel();
                     RequestSpeakerLocation(activeSerialNumber, GetFirstChannel());
                     break;
                 case Commands.RetAmplifierName:
@@ -445,71 +446,7 @@ namespace MELVANOR
                         {
                             UiInvoke(() =>
                             {
-                                // This runs inside the UI callback. The location is taken from the
-                                // captured packet when the callback runs.
-                                number = activeSpeakerLocations;
-                                activeSpeakerLocations = receivedArray[19];
-                                WriteOutputString(String.Format("Process Speaker Location: {0}", Convert.ToByte(activeSpeakerLocations)));
-
-                                foreach (RadioButton rb in grdChannels.Children.OfType<RadioButton>())
-                                {
-                                    // Radio button Uids are location codes. The matching button is
-                                    // tagged with the current channel so the location can be
-                                    // looked up later.
-                                    if (rb.Uid == Convert.ToString(activeSpeakerLocations))
-                                    {
-                                        rb.Tag = GetCurrentChannel();
-                                        switch ((byte)rb.Tag)
-                                        {
-                                            case 0:
-                                                channel1.SetByName("Location", activeSpeakerLocations);
-                                                lblFSpeakers.Visibility = Visibility.Hidden;
-                                                lblRSpeakers.Visibility = Visibility.Hidden;
-                                                break;
-                                            case 1:
-                                                channel2.SetByName("Location", activeSpeakerLocations);
-                                                break;
-                                            case 2:
-                                                channel3.SetByName("Location", activeSpeakerLocations);
-                                                break;
-                                            case 3:
-                                                channel4.SetByName("Location", activeSpeakerLocations);
-                                                lblFSpeakers.Visibility = Visibility.Visible;
-                                                lblRSpeakers.Visibility = Visibility.Visible;
-                                                break;
-                                            case 4:
-                                                channel5.SetByName("Location", activeSpeakerLocations);
-                                                break;
-                                        }
-                                    }
-
-                                }
-                                UpdateSpeakerBoxes();
-                                StopBusyIndicator();
-                                // While a polling timeout is still counting, only the poll timer
-                                // restarts and the GUI stays as it is.
-                                if (pollingTimeout > 0)
-                                {
-                                    WriteOutputString("Polling is still busy, waiting to restart");
-                                    pollTimeout.Start();
-                                }
-                                else
-                                {
-                                    usbTimer.Stop();
-                                    pollingTimeout = 0;
-                                    // EQ type 2 keeps the EQ sliders disabled and at zero.
-                                    if (channel1.GetByName("EQType") != null)
-                                    {
-                                        if (Convert.ToInt16(channel1.GetByName("EQType")) == 2)
-                                        {
-                                            EnableAllSliders(false);
-                                            SetEQSlider(0);
-                                        }
-                                    }
-
-                                    EnableGUI();
-                                    pollTimeout.Start();
-                                }
+                                SetSpeakerLocations(receivedArray[Received.channel], receivedArray[Received.SpeakerLocation]);
                             });
                         }
                         else
@@ -570,53 +507,7 @@ namespace MELVANOR
                     {
                         UiInvoke(() =>
                         {
-                            // nonEQChannel is set only when a polling timeout is counting and no
-                            // EQ reset is running. Only then are the timers stopped and the
-                            // sliders refreshed.
-                            if (pollingTimeout > 0)
-                            {
-                                if (EQResetRunning == false)
-                                {
-                                    nonEQChannel = true;
-                                }
-                            }
-                            // During an EQ reset the reply feeds the sweep check instead of
-                            // updating the mixer display.
-                            if (EQResetRunning)
-                            {
-                                CheckSweepStatus(0, receivedArray[18]);
-                                WriteOutputString("Checking mixer status");
-                            }
-                            else
-                            {
-                                ChannelMixStatus(receivedArray[18]);
-                            }
-                            if (nonEQChannel)
-                            {
-                                usbTimer.Stop();
-                                pollingTimeout = 0;
-                                // The slider enable state follows the EQ type only on the first
-                                // channel's reply.
-                                if (receivedArray[18] == GetFirstChannel())
-                                {
-                                    if (channel1.GetByName("EQType") != null)
-                                    {
-                                        if (Convert.ToInt16(channel1.GetByName("EQType")) == 2)
-                                        {
-                                            EnableAllSliders(false);
-                                            SetEQSlider(0);
-                                            sliderchannelLevel.IsEnabled = false;
-                                        }
-                                        else
-                                        {
-                                            EnableAllSliders(true);
-                                            sliderchannelLevel.IsEnabled = true;
-                                        }
-                                    }
-                                }
-                            }
-                            EnableGUI();
-                            pollTimeout.Start();
+                            SetInputMixer(receivedArray[Received.channel], receivedArray[Received.D2RcaMask]);
                         });
                     }
                     else
@@ -645,58 +536,7 @@ namespace MELVANOR
 
                         UiInvoke(() =>
                         {
-                            if (pollingTimeout > 0)
-                            {
-                                if (EQResetRunning == false)
-                                {
-                                    nonEQChannel = true;
-                                }
-                            }
-                            if (EQResetRunning)
-                            {
-                                CheckSweepStatus(1, Convert.ToDouble(D2Value));
-                                WriteOutputString("Checking Gain settings");
-
-                            }
-                            else
-                            {
-                                // Gain in half steps. For example, D2Value 0x400000 gives 0.5, so
-                                // 20*log10(0.25)+6 is about -6.04, doubled -12.08, rounded -12,
-                                // halved -6.
-                                decimal sliderValue = Math.Abs(Convert.ToDecimal(D2Value / Convert.ToDecimal(Math.Pow(2, 23)))); 
-                                sliderValue = ((Convert.ToDecimal(20 * Math.Log10(Convert.ToDouble(sliderValue)/2))+6) * 2);
-                                if (Convert.ToBoolean(receivedArray[19] & FILE_ATTRIBUTE_NORMAL))
-                                {
-                                    sliderValue *= -1;
-                                }
-
-                                // Rounding the doubled value and halving it snaps the level to 0.5
-                                // steps. Math.Round on a decimal rounds halves to even.
-                                sliderValue = Math.Round(sliderValue) / 2;
-
-                                sliderchannelLevel.Value = Convert.ToDouble(sliderValue);
-                                channel1.SetByName("CH_LEVEL", (double)sliderValue);
-                            }
-
-                            if (nonEQChannel)
-                            {
-                                usbTimer.Stop();
-                                pollingTimeout = 0;
-                                if (receivedArray[18] == GetFirstChannel())
-                                {
-
-                                    if (channel1.GetByName("EQType") != null)
-                                    {
-                                        if (Convert.ToInt16(channel1.GetByName("EQType")) == 2)
-                                        {
-                                            EnableAllSliders(false);
-                                            SetEQSlider(0);
-                                        }
-                                    }
-                                }
-                                EnableGUI();
-                                pollTimeout.Start();
-                            }
+                            SetChannelGain(receivedArray[Received.channel], D2Value);
                         });
                     }
                     else
@@ -737,87 +577,7 @@ namespace MELVANOR
                     {
                         UiInvoke(() =>
                         {
-                            // Band indexes 0 to 9 map to slider 40 minus the index. Only index 10
-                            // runs the sweep and reset checks.
-                            switch (receivedArray[19])
-                            {
-                                case 0:
-                                    SetEQSlider(40);
-                                    break;
-                                case 1:
-                                    SetEQSlider(39);
-                                    break;
-                                case 2:
-                                    SetEQSlider(38);
-                                    break;
-                                case 3:
-                                    SetEQSlider(37);
-                                    break;
-                                case 4:
-                                    SetEQSlider(36);
-                                    break;
-                                case 5:
-                                    SetEQSlider(35);
-                                    break;
-                                case 6:
-                                    SetEQSlider(34);
-                                    break;
-                                case 7:
-                                    SetEQSlider(33);
-                                    break;
-                                case 8:
-                                    SetEQSlider(32);
-                                    break;
-                                case 9:
-                                    SetEQSlider(31);
-                                    break;
-                                case 10:
-                                    bool enableButton = false;
-
-                                    if (pollingTimeout > 0)
-                                    {
-                                        if (EQResetRunning == false)
-                                        {
-                                            enableButton = true;
-                                        }
-                                    }
-                                    if (EQResetRunning)
-                                    {
-                                        CheckSweepStatus(3, slider);
-                                        WriteOutputString("Checking EQ Sweep");
-                                    }
-                                    else
-                                    {
-                                        SetEQSlider(30);
-                                    }
-                                    if (enableButton)
-                                    {
-                                        usbTimer.Stop();
-                                        pollingTimeout = 0;
-
-                                        if (receivedArray[18] == GetFirstChannel())
-                                        {
-
-                                            if (channel1.GetByName("EQType") != null)
-                                            {
-                                                if (Convert.ToInt16(channel1.GetByName("EQType")) == 0)
-                                                {
-                                                    EnableAllSliders(true);
-                                                    sliderchannelLevel.IsEnabled = true;
-                                                }
-                                                else
-                                                {
-                                                    EnableAllSliders(false);
-                                                    SetEQSlider(0);
-                                                    sliderchannelLevel.IsEnabled = false;
-                                                }
-                                            }
-                                        }
-                                        EnableGUI();
-                                        pollTimeout.Start();
-                                    }
-                                    break;
-                            }
+                            SetSlider(receivedArray[Received.channel], receivedArray[Received.D2sliderNum], slider);
                         });
                     }
                     else
@@ -932,37 +692,7 @@ namespace MELVANOR
 
                         UiInvoke(() =>
                         {
-                            // Delay uses the 24-bit value as a fraction of 2^24, offset by 0.3.
-                            // For example, 0x800000 gives 0.5 - 0.3 = 0.2 before the other
-                            // factors.
-                            number = ((Convert.ToDecimal(1000000 / 592000)) * ((Convert.ToDecimal(1 / Math.Pow(2, 24)) * D2Value) - 0.3m));
-                            // Only non-negative results are floored. A negative result keeps its
-                            // fraction before the division by 100.
-                            if (number >= 0)
-                            {
-                                number = Math.Floor(number);
-                            }
-                            number = Convert.ToDecimal(number) / 100;
-                            // The value goes to the delay box of the channel currently selected in
-                            // the UI, not to the channel in byte 18.
-                            switch (GetCurrentChannel())
-                            {
-                                case 0:
-                                    delayCh1Val.Value = Convert.ToDouble(number);
-                                    break;
-                                case 1:
-                                    delayCh2Val.Value = Convert.ToDouble(number);
-                                    break;
-                                case 2:
-                                    delayCh3Val.Value = Convert.ToDouble(number);
-                                    break;
-                                case 3:
-                                    delayCh4Val.Value = Convert.ToDouble(number);
-                                    break;
-                                case 4:
-                                    delayCh5Val.Value = Convert.ToDouble(number);
-                                    break;
-                            }
+                            SetTimeDelay(receivedArray[Received.channel], D2Value);
                         });
                     }
                     else
@@ -981,55 +711,7 @@ namespace MELVANOR
                     getAmp2Link = (receivedArray[19] != 0xFF) && Convert.ToBoolean(receivedArray[19]);
                     UiInvoke(() =>
                     {
-                        if (EQResetRunning)
-                        {
-                            WriteOutputString(String.Format("AmpLink ch1 = {0} ch2 = {1} Active = {2}", Convert.ToString(receivedArray[18]), Convert.ToString(receivedArray[19]), Convert.ToString(channel1.GetByName("EQSweepStatus"))));
-                            CheckSweepStatus(4, Convert.ToInt16(getAmp2Link));
-                        }
-                        else
-                        {
-                            // Channel 2 is the last poll of this group, so its reply ends the
-                            // polling timeout.
-                            if (GetPollingChannel() == 2)
-                            {
-                                usbTimer.Stop();
-                                pollingTimeout = 0;
-                            }
-                            // The link menu is enabled the first time a link reply arrives.
-                            if (Convert.ToBoolean(channel1.GetByName("AmpLink")) == false)
-                            {
-                                EnableAmpLink();
-                            }
-
-                            mnuAmpLink.IsChecked = getAmp2Link;
-                            switch (getAmp2Link)
-                            {
-                                case true:
-                                    WriteOutputString("Amplifier 2 Link Enabled");
-                                    // Turning the link on asks for channel 1 gain. Turning it off
-                                    // zeroes channel 2 master volume.
-                                    channel1.SetByName("AmpLink", 1);
-                                    RequestChannelGain(1);
-                                    break;
-                                case false:
-                                    WriteOutputString("Amplifier 2 Link Disabled");
-                                    channel1.SetByName("AmpLink", 0);
-                                    channel2.SetByName("CH_MSTR_VOL", 0);
-                                    break;
-                            }
-                            if (GetPollingChannel()==2)
-                            {
-                                // EnableGUI would re-enable the channel grid, so its earlier
-                                // disabled state is restored afterwards.
-                                bool fadersVisible = grdChannels.IsEnabled;
-                                EnableGUI();
-                                if (!fadersVisible)
-                                {
-                                    grdChannels.IsEnabled = false;
-                                }
-                                pollTimeout.Start();
-                            }
-                        }
+                        SetLinking(receivedArray[Received.D2LinkLocation], receivedArray[Received.D2LinkType], getAmp2Link);
                     });
                     break;
                 default:
