@@ -29,27 +29,5 @@ namespace MELVANOR
             internal Guid dbcc_classguid;
             internal short dbcc_name;
         }
-        private void StartBusyIndicator(string contentString)
-        {
-            UiInvoke(() =>
-            {
-                var text = new Label() { FontFamily = new System.Windows.Media.FontFamily("Verdana"), FontSize = 14, Content = contentString };
-                // Measuring against unbounded space gives the text's natural size; this label is
-                // never shown and only sizes the indicator.
-                text.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-                var textRect = new Rect(text.DesiredSize);
-                // Width never drops below MinWidth.
-                if (textRect.Width > busyIndicator.MinWidth)
-                {
-                    busyIndicator.Width = textRect.Width;
-                }
-                else
-                {
-                    busyIndicator.Width = busyIndicator.MinWidth;
-                }
-                busyIndicator.BusyContent = contentString;
-                busyIndicator.IsBusy = true;
-            });
-        }
     }
 }

@@ -534,7 +534,24 @@ namespace MELVANOR
             WriteOutputString(String.Format("Starting Busy Indicator with Message: {0}", contentString));
             // busyIndicator is a UI element, so its properties are set through UiInvoke. The log
             // line is written first, outside it.
-            UiInvoke(() => { busyIndicator.BusyContent = contentString; busyIndicator.IsBusy = true; });
+            UiInvoke(() =>
+            {
+                var text = new Label() { FontFamily = new System.Windows.Media.FontFamily("Verdana"), FontSize = 14, Content = contentString };
+                // Measuring against unbounded space gives the text's natural size; this label is
+                // never shown and only sizes the indicator.
+                text.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                var textRect = new Rect(text.DesiredSize);
+                // Width never drops below MinWidth.
+                if (textRect.Width > busyIndicator.MinWidth)
+                {
+                    busyIndicator.Width = textRect.Width;
+                }
+                else
+                {
+                    busyIndicator.Width = busyIndicator.MinWidth;
+                }
+                busyIndicator.BusyContent = contentString; busyIndicator.IsBusy = true;
+            });
         }
 
         public void StopBusyIndicator()

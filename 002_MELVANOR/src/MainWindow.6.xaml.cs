@@ -32,12 +32,12 @@ namespace MELVANOR
             {
                 switch (linkType)
                 {
-                    case (byte)LinkType.Bridge:
+                    case (byte)LinkType.Bridged:
                         WriteOutputString(string.Format("Process Amp 1 Bridging Status: {0}", linkValue));
                         amp1.Bridged = linkValue;
                         if (amp1.Bridged)
                         {
-                            RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Bridge);
+                            RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Bridged);
                         }
                         else
                         {
@@ -57,12 +57,12 @@ namespace MELVANOR
                     case (byte)LinkType.Level:
                         WriteOutputString(string.Format("Process Amp 1 Level Link Status: {0}", linkValue));
                         amp1.LevelLink = linkValue;
-                        RequestChannelLinking(activeSerialNumber, Amp1LinkRequest, (byte)LinkType.Crossover);
+                        RequestChannelLinking(activeSerialNumber, Amp1LinkRequest, (byte)LinkType.Xover);
                         break;
                     default:
                         WriteOutputString(string.Format("Process Amp 1 Crossover Link Status: {0}", linkValue));
                         amp1.XoverLink = linkValue;
-                        RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Bridge);
+                        RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Bridged);
                         break;
                 }
             }
@@ -70,7 +70,7 @@ namespace MELVANOR
             {
                 switch (linkType)
                 {
-                    case (byte)LinkType.Bridge:
+                    case (byte)LinkType.Bridged:
                         WriteOutputString(string.Format("Process Amp 2 Bridging Status: {0}", linkValue));
                         amp2.Bridged = linkValue;
                         if (amp2.Bridged)
@@ -99,7 +99,7 @@ namespace MELVANOR
                     case (byte)LinkType.Level:
                         WriteOutputString(string.Format("Process Amp 2 Level Link Status: {0}", linkValue));
                         amp2.LevelLink = linkValue;
-                        RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Crossover);
+                        RequestChannelLinking(activeSerialNumber, Amp2LinkRequest, (byte)LinkType.Xover);
                         break;
                     default:
                         WriteOutputString(string.Format("Process Amp 2 Crossover Link Status: {0}", linkValue));
@@ -143,7 +143,7 @@ namespace MELVANOR
         {
             switch(linkType)
             {
-                case (byte)LinkType.Bridge:
+                case (byte)LinkType.Bridged:
                     return "Bridged";
                 case (byte)LinkType.Compression:
                     return "Compression";
@@ -151,7 +151,7 @@ namespace MELVANOR
                     return "EQ";
                 case (byte)LinkType.Level:
                     return "Level";
-                case (byte)LinkType.Crossover:
+                case (byte)LinkType.Xover:
                     return "Crossover";
                 default:
                     return "Unknown";
@@ -161,7 +161,6 @@ namespace MELVANOR
         public void LoadFileToAmp(string filename)
         {
             int inputChannel = 0;
-            int rcaMask = 0;
             int rcaMaskChan1 = 0;
             int rcaMaskChan2 = 0;
             int rcaMaskChan3 = 0;
@@ -178,40 +177,28 @@ namespace MELVANOR
             workerLoad.DoWork += new DoWorkEventHandler(
                 delegate
                 {
-                    FileStream stream = new FileStream(
-                        filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    XmlReaderSettings xrSettings = new XmlReaderSettings() { IgnoreComments = true };
-                    XmlReader reader = XmlReader.Create(stream, xrSettings);
-                    double tempInt;
-                    bool isDouble;
+                    // The file is what WriteSaveFile writes: a header line per section ("Amplifier
+                    // Model", "Channel 1".."Channel 5", "Input Mixer", ..., "Speaker Locations"),
+                    // each followed by its name,value lines.
+                    string[] lines = File.ReadAllLines(filename);
+                    var channelSettings = new System.Collections.Generic.List<Tuple<byte, string, string>>();
 
-                    if (!reader.ReadToFollowing("SerialNumber")) //If we don't find SerialNumber have it return fail
+                    if (lines.Length < 2 || lines[0] != "Amplifier Model") //If we don't find the model header have it return fail
                     {
-                        stream.Close();  //Close the stream, no need to process this file
                         MessageBoxWrapper.Show(this, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
                         return;
                     }
                     else
                     {
-                        reader.Read();
                         StartBusyIndicator("Loading Configuration File to Amplifier");
-                        if (activeSerialNumber != reader.Value)
+                        if (activeModel != Convert.ToByte(lines[1]))
                         {
-                            while (!activeSerialNumber.Equals(reader.Value))
-                            {
-                                if (!reader.ReadToFollowing("SerialNumber")) //if we don't find SerialNumber (again) have it return a failure
-                                {
-                                    wrongFile = true;
-                                    break;
-                                }
-                                reader.Read();
-                            }
+                            wrongFile = true;
                         }
 
                         if (wrongFile)
                         {
                             MessageBoxWrapper.Show(this, "There is no matching channel to load file into.", "Incompatible File");
-                            reader.Close();
                             loadingFile = false;
                             return;
                         }
@@ -219,59 +206,65 @@ namespace MELVANOR
                         DisableGUI();
 
                         #region counting inputs into channels
-                        reader.ReadToFollowing("Channel");
-                        reader.ReadToFollowing("AssignedInputs");
-                        reader.ReadToFollowing("Input");
-
-                        do
+                        // A "Channel N" line is stored into channel N-1's object and kept for the sends
+                        // below. An "Input Mixer" line sets its check box (Tag = channel, Uid = input bit).
+                        ChannelSettings[] channels = { channel1, channel2, channel3, channel4, channel5 };
+                        string section = "";
+                        foreach (string line in lines)
                         {
-                            reader.Read();
-                            if (reader.ReadToFollowing("InputNum"))
+                            int comma = line.IndexOf(',');
+                            if (comma < 0)
                             {
-                                reader.Read();
-                                inputChannel = Convert.ToInt16(reader.Value);
+                                section = line;
+                                if (section == "Speaker Locations")
+                                {
+                                    channelSettings.Add(Tuple.Create((byte)0, section, ""));
+                                }
                             }
-
-                            if (reader.ReadToFollowing("Map"))
+                            else if (section.StartsWith("Channel "))
                             {
-                                reader.Read();
+                                byte fileChannel = (byte)(Convert.ToByte(section.Substring(8)) - 1);
+                                channels[fileChannel].SetByName(line.Substring(0, comma), double.Parse(line.Substring(comma + 1), CultureInfo.CurrentCulture));
+                                channelSettings.Add(Tuple.Create(fileChannel, line.Substring(0, comma), line.Substring(comma + 1)));
+                            }
+                            else if (section == "Input Mixer")
+                            {
+                                int inputBit = 0;
+                                UiInvoke(() =>
+                                {
+                                    CheckBox mixerCheckBox = grdMapping.Children.OfType<CheckBox>().First(item => item.Name == line.Substring(0, comma));
+                                    mixerCheckBox.IsChecked = Convert.ToBoolean(line.Substring(comma + 1));
+                                    // An unchecked box adds to no channel's mask.
+                                    inputChannel = mixerCheckBox.IsChecked == true ? Convert.ToInt16(mixerCheckBox.Tag) : -1;
+                                    inputBit = Convert.ToInt16(mixerCheckBox.Uid);
+                                });
                                 switch (inputChannel)
                                 {
                                     case 0:
-                                        rcaMaskChan1 += Convert.ToInt16(reader.Value);
+                                        rcaMaskChan1 += 1 << inputBit;
                                         break;
                                     case 1:
-                                        rcaMaskChan2 += Convert.ToInt16(reader.Value);
+                                        rcaMaskChan2 += 1 << inputBit;
                                         break;
                                     case 2:
-                                        rcaMaskChan3 += Convert.ToInt16(reader.Value);
+                                        rcaMaskChan3 += 1 << inputBit;
                                         break;
                                     case 3:
-                                        rcaMaskChan4 += Convert.ToInt16(reader.Value);
+                                        rcaMaskChan4 += 1 << inputBit;
                                         break;
                                     case 4:
-                                        rcaMaskChan5 += Convert.ToInt16(reader.Value);
+                                        rcaMaskChan5 += 1 << inputBit;
                                         break;
                                 }
                             }
                         }
-                        while (reader.ReadToNextSibling("Input"));
                         #endregion counting inputs into channels
 
-                        switch (activeModel)
-                        {
-                            case (byte)2:
-                            case (byte)4:
-                                rcaMask = rcaMaskChan1 + rcaMaskChan2;
-                                break;
-                            case (byte)5:
-                                rcaMask = rcaMaskChan1 + rcaMaskChan2 + rcaMaskChan3 + rcaMaskChan4;
-                                break;
-                            default:
-                                rcaMask = rcaMaskChan1 + rcaMaskChan2 + rcaMaskChan3 + rcaMaskChan4 + rcaMaskChan5;
-                                break;
-                        }
-                        SendInputMixerPacket(activeSerialNumber, (byte)rcaMask);
+                        SendInputMixer(activeSerialNumber, 0, (byte)rcaMaskChan1);
+                        SendInputMixer(activeSerialNumber, 1, (byte)rcaMaskChan2);
+                        SendInputMixer(activeSerialNumber, 2, (byte)rcaMaskChan3);
+                        SendInputMixer(activeSerialNumber, 3, (byte)rcaMaskChan4);
+                        SendInputMixer(activeSerialNumber, 4, (byte)rcaMaskChan5);
 
                         int channelsHigh = Convert.ToByte(rcaMaskChan1 > 0) + Convert.ToByte(rcaMaskChan2 > 0) + Convert.ToByte(rcaMaskChan3 > 0) + Convert.ToByte(rcaMaskChan4 > 0) + Convert.ToByte(rcaMaskChan5 > 0);
                         int channelsLow = Convert.ToByte(rcaMaskChan1 > 1) + Convert.ToByte(rcaMaskChan2 > 1) + Convert.ToByte(rcaMaskChan3 > 1) + Convert.ToByte(rcaMaskChan4 > 1) + Convert.ToByte(rcaMaskChan5 > 1);
@@ -282,7 +275,6 @@ namespace MELVANOR
                                                       "Warning: Some channel low-level inputs are assigned to multiple channels, but the RCA high-level input is unused on at least one channel. High level inputs prevent the amplifier from sleeping when all amplifier channels are turned off. Be advised that this arrangement may cause an amplifier outage in regular programming.",
                                                       "Amplifier Power Consumption Warning") == MessageBoxResult.No)
                             {
-                                reader.Close();
                                 EnableGUI();
                                 StopBusyIndicator();
                                 loadingFile = false;
@@ -291,79 +283,17 @@ namespace MELVANOR
                         }
 
                         UiInvoke(() => cmboAmpList.SelectedIndex = tempIndex);
-
-                        reader.Close();
-                        stream.Close();
                     }
 
                     UiInvoke(() => 
                     {
-                        stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                        reader = XmlReader.Create(stream, xrSettings);
-
                         #region loop through the config file to construct the channels
-                        bool validConfig = reader.ReadToFollowing("SerialNumber") && reader.ReadToNextSibling("Channel");
-
-                        if (!validConfig)
+                        foreach (Tuple<byte, string, string> setting in channelSettings)
                         {
-                            reader.Close();
-                            stream.Close();
-                            MessageBoxWrapper.Show(window, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
-                            return;
-                        }
+                            LoadSettingToAmplifier(setting.Item1, setting.Item2, setting.Item3);
 
-
-                        while (reader.Name == "Channel")
-                        {
-                            int channelCount = 0; // Need to reset this counter before moving to the next channel.
-
-                            bool validConfigSubSection = reader.ReadToFollowing("ChannelNum") && reader.ReadToFollowing("Local");
-
-                            if (!validConfigSubSection)
-                            {
-                                reader.Close();
-                                stream.Close();
-                                MessageBoxWrapper.Show(window, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
-                                return;
-                            }
-
-                            do
-                            {
-                                string dictionaryEntry = reader.Name;
-                                reader.Read();
-                                if ("3BandEQSlider".Contains(dictionaryEntry) || dictionaryEntry == "DelayMs" || dictionaryEntry == "LocationCode")
-                                {
-                                    if (double.TryParse(reader.Value, out tempInt))
-                                    {
-                                        isDouble = true;
-                                    }
-                                    else isDouble = false;
-                                }
-                                else
-                                {
-                                    isDouble = false;
-                                }
-                                if ((isDouble && dictionaryEntry == "LocationCode") || dictionaryEntry == "RatioDecimal" || dictionaryEntry == "ChannelLabel" || dictionaryEntry == "SpeakerName" || dictionaryEntry == "RearName" || dictionaryEntry == "SpeakerSize" || dictionaryEntry == "RearSize" || dictionaryEntry == "IndividualDelay")
-                                {
-                                    continue;
-                                }
-
-                                LoadSettingToAmplifier(Convert.ToByte(inputChannel), dictionaryEntry, reader.Value);
-
-                                channelCount++;
-                            }
-                            while (reader.ReadToNextSibling("Local"));
-
-                            if (channelCount != 11) // Total value count currently stands at 11, and will always need to.
-                            {
-                                reader.Close();
-                                stream.Close();
-                                MessageBoxWrapper.Show(window, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
-                                return;
-
-                            }
-
-                            if (!reader.ReadToNextSibling("Channel"))
+                            // The last entry ends the load.
+                            if (setting == channelSettings.Last())
                             {
                                 if (!(amp1.Bridged && amp2.Bridged) && !(activeModel == (byte)12 && amp1.Bridged))
                                 {
@@ -387,11 +317,6 @@ namespace MELVANOR
                                     break;
                                 }
 
-                                reader.Close();
-                                stream.Close();
-
-                                UiInvoke(() => activeName = channel1.GetByName("Name"));
-
                                 if (channel.Equals(channel3))
                                 {
                                     UiInvoke(() => SendSpeakerLocation(activeSerialNumber, 2, Convert.ToByte(channel3.GetByName("Location"))));
@@ -408,7 +333,6 @@ namespace MELVANOR
                                 StopBusyIndicator();
                                 loadingFile = false;
                             }
-                            else reader.Read();
                         }
                         #endregion
                     });
@@ -727,32 +651,12 @@ namespace MELVANOR
                     workerReset.DoWork += delegate
                     {
                         UiInvoke(() => algorithmDelay.Opacity = .4);
-                        byte rcaMask = 0;
-                        switch (channel.GetByName("ChannelLabel"))
-                        {
-                            case "Front":
-                                rcaMask = 1;
-                                break;
-                            case "Rear":
-                                rcaMask = 2;
-                                break;
-                            case "Subwoofer":
-                                rcaMask = 4;
-                                break;
-                            case "Center":
-                                rcaMask = 8;
-                                break;
-                            case "SubwooferRight":
-                                rcaMask = 16;
-                                break;
-                        }
-                        SendInputMixerPacket(activeSerialNumber, rcaMask);
+                        UiInvoke(() => ResetInputMixer());
+                        SendResetInputMixer();
                         SendGainPacket(activeSerialNumber, activeChannel, 0);
-                        for(byte i = 0; i < (byte)5; i++)
-                        {
-                            SendEQPacket(activeSerialNumber, activeChannel, i, 0);
-                        }
-                        SendXoverPacket(activeSerialNumber, activeChannel, 1, defaultHighFreq, 0, 0, defaultHighPassIndex);
+                        SendResetEQ(activeSerialNumber, activeChannel);
+                        SendXoverPacket(activeSerialNumber, activeChannel, 1, defaultHighFreq);
+                        SendXoverPacket(activeSerialNumber, activeChannel, 1, 0, defaultHighPassIndex);
                         SendXoverPacket(activeSerialNumber, activeChannel, 0, defaultLowFreq);
                     };
 
@@ -820,6 +724,7 @@ namespace MELVANOR
         public void SettingsMenu()
         {
             var settings = new SettingsWindow(activeModel, amp1, amp2, activeName);
+            this.settings = settings;
             settings.Owner = Application.Current.MainWindow;
             bool? result = settings.ShowDialog();
             if (result.Value)
@@ -875,6 +780,8 @@ namespace MELVANOR
                                 break;
                         }
                     }
+                    // The links, the name and the release of the GUI follow on this thread.
+                    AmpList8_checkClicked(null, null);
                 });
                 viewerThread.SetApartmentState(ApartmentState.STA);
                 viewerThread.Start();

@@ -27,6 +27,7 @@ namespace MELVANOR
         {
             MessageBoxResult result;
             AmplifierSetup config = new AmplifierSetup(window, activeSerialNumber, activeName, activeModel, amp1.Bridged, amp2.Bridged, simulationModeActive, speakersSet, delayDistances);
+            this.config = config;
             config.Owner = Application.Current.MainWindow;
             if (config.ShowDialog().Value)
             {
@@ -205,26 +206,7 @@ namespace MELVANOR
                     // Packets go out on a separate STA thread so the UI stays responsive while the
                     // amplifier is configured. The values are read from the channel objects, which
                     // were all set above before the thread starts.
-                    viewerThread = new Thread(new ThreadStart(() =>
-                    {
-                        SendChannelWizardPackets();
-                        SendTimeDelayPacket(activeSerialNumber, 0, channel1.GetByName("delayCh1Val"));
-                        SendTimeDelayPacket(activeSerialNumber, 1, channel2.GetByName("delayCh2Val"));
-                        SendTimeDelayPacket(activeSerialNumber, 2, channel3.GetByName("delayCh3Val"));
-                        SendTimeDelayPacket(activeSerialNumber, 3, channel4.GetByName("delayCh4Val"));
-                        SendTimeDelayPacket(activeSerialNumber, 4, channel5.GetByName("delayCh5Val"));
-                        SendInputMixerPackets();
-                        SendLinkPacket(WriteLinkByte());
-                        SendBridgeCommand();
-                        loadingFile = false;
-                        StopBusyIndicator();
-                        // Abort on the current thread raises ThreadAbortException here, so
-                        // Dispatcher.Run below is not reached.
-                        viewerThread.Abort();
-                        Dispatcher.Run();
-                    }));
-                    viewerThread.SetApartmentState(ApartmentState.STA);
-                    viewerThread.Start();
+                    SendDataToAmp_DoWork();
                 }
             }
         }

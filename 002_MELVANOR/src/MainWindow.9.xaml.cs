@@ -33,6 +33,7 @@ namespace MELVANOR
             internal string serial;
             internal string name;
             internal int bootloaderCount;
+            internal IntPtr winUsbHandle;
         }
 
         public void SetSlider(byte channel, byte sliderNum, double sliderVal)
@@ -76,13 +77,13 @@ namespace MELVANOR
             // stops.
             if (GetPollingChannel() == 4 && sliderNum == 10)
             { //Ch5 HP start
-                RequestXoverValue(activeSerialNumber, GetNextChannel(), 1);
+                RequestXoverValue(activeSerialNumber, GetNextChannel(), 1, 0);
             }
             else if (sliderNum >= (int)EQSliders.Ch5LPStart)//Ch5 LP start
             {
                 if (CheckMaxPollingChannel())
                 {
-                    RequestXoverValue(activeSerialNumber, GetNextChannel(), 1);
+                    RequestXoverValue(activeSerialNumber, GetNextChannel(), 1, 0);
                 }
                 else
                 {
@@ -140,6 +141,7 @@ namespace MELVANOR
         {
             InitializeComponent();
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException; //initialize this first so if an excpetion loading the GUI happens, we can see it
+            Application.Current.DispatcherUnhandledException += App_DispatcherUnhandledException;
             this.AddHandler(System.Windows.Input.Keyboard.KeyDownEvent, new System.Windows.Input.KeyEventHandler(HandleKeyDownEvent));
 
             TextBlock EQTextBlock = new TextBlock();
@@ -197,7 +199,7 @@ namespace MELVANOR
                         upDown.Increment = delayIncrementValue;
                     }
 
-                    foreach (Slider slider in grdDelay.Children.OfType<Slider>())
+                    foreach (Slider slider in grdDelaySliders.Children.OfType<Slider>())
                     { //this will show the users saved increment
                         slider.TickFrequency = delayIncrementValue;
                     }
@@ -328,23 +330,23 @@ namespace MELVANOR
                     ChangeRadioButtonImageUnchecked(radio);
                     if (Convert.ToDouble(radio.Uid) == channel1.GetByName("Location"))
                     {
-                        radio.Tag = (byte)ChannelNumber.Channel1;
+                        radio.Tag = (byte)Channels.Channel1;
                     }
                     else if (Convert.ToDouble(radio.Uid) == channel2.GetByName("Location"))
                     {
-                        radio.Tag = (byte)ChannelNumber.Channel2;
+                        radio.Tag = (byte)Channels.Channel2;
                     }
                     else if (Convert.ToDouble(radio.Uid) == channel3.GetByName("Location"))
                     {
-                        radio.Tag = (byte)ChannelNumber.Channel3;
+                        radio.Tag = (byte)Channels.Channel3;
                     }
                     else if (Convert.ToDouble(radio.Uid) == channel4.GetByName("Location"))
                     {
-                        radio.Tag = (byte)ChannelNumber.Channel4;
+                        radio.Tag = (byte)Channels.Channel4;
                     }
                     else if (Convert.ToDouble(radio.Uid) == channel5.GetByName("Location"))
                     {
-                        radio.Tag = (byte)ChannelNumber.Channel5;
+                        radio.Tag = (byte)Channels.Channel5;
                     }
                     radio.Visibility = Visibility.Visible;
                 }
@@ -354,12 +356,12 @@ namespace MELVANOR
                 // not displayed.
                 foreach (RadioButton radio in grdChannels.Children.OfType<RadioButton>())
                 {
-                    if (radio.IsVisible && Convert.ToByte(radio.Tag) == (byte)ChannelNumber.Channel1 && !IsMono())
+                    if (radio.IsVisible && Convert.ToByte(radio.Tag) == (byte)Channels.Channel1 && !IsMono())
                     {
                         radio.IsChecked = true;
                         break;
                     }
-                    else if (radio.IsVisible && Convert.ToByte(radio.Tag) == (byte)ChannelNumber.Channel5 && IsMono())
+                    else if (radio.IsVisible && Convert.ToByte(radio.Tag) == (byte)Channels.Channel5 && IsMono())
                     {
                         radio.IsChecked = true;
                         break;
@@ -404,7 +406,7 @@ namespace MELVANOR
             ((RadioButton)sender).Foreground = txtBrush;
             switch (Convert.ToByte(radio.Tag))
             {
-                case ((byte)DetailView.Basic):
+                case ((byte)Constants.Basic):
                     // Just like you'd use System.IO.File.OpenRead for a file:
                     Uri resourceUri = new Uri("Images/basic-screen-bg.png", UriKind.Relative);
                     System.Windows.Resources.StreamResourceInfo streamInfo = System.Windows.Application.GetResourceStream(resourceUri);
@@ -417,7 +419,7 @@ namespace MELVANOR
                     grdAdvanced.Visibility = Visibility.Hidden;
                     grdBasic.Visibility = Visibility.Visible;
                     break;
-                case ((byte)DetailView.Advanced):
+                case ((byte)Constants.Advanced):
 
                     // Just like you'd use System.IO.File.OpenRead for a file:
                     resourceUri = new Uri("Images/advanced-screen-bg.png", UriKind.Relative);
@@ -531,11 +533,11 @@ namespace MELVANOR
             {
                 timeDelayActive = false; //flag to stop executing this method
             }
-            else if ((e.Key == Key.Enter || e.Key == Key.Return) && activeCrossover == (byte)XoverFrequency.HighPass)
+            else if ((e.Key == Key.Enter || e.Key == Key.Return) && activeCrossover == (byte)XoverType.HighPass)
             {
                 CrossoverFreqValueValidated(highPassFreq);
             }
-            else if ((e.Key == Key.Enter || e.Key == Key.Return) && activeCrossover == (byte)XoverFrequency.LowPass)
+            else if ((e.Key == Key.Enter || e.Key == Key.Return) && activeCrossover == (byte)XoverType.LowPass)
             {
                 CrossoverFreqValueValidated(lowPassFreq);
             }
@@ -633,7 +635,7 @@ namespace MELVANOR
                         // HidD_GetAttributes expects the Size field to be filled in before the
                         // call.
                         result = HidD_GetAttributes(deviceHandle, ref DeviceAttributes);
-                        result = HidD_GetPreparsedData(deviceHandle, ref preparsedData);
+                        result = HidD_GetPreparsedData(deviceHandle, out preparsedData);
 
                         Int32 returnValue = new Int32();
                         returnValue = HidP_GetCaps(preparsedData, ref Capabilities);

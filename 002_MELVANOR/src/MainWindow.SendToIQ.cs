@@ -18,7 +18,7 @@ namespace MELVANOR
         {
             // All packets are sent from this new thread. Every read or write of WPF controls and
             // config goes through UiInvoke.
-            new Thread(() =>
+            viewerThread = new Thread(() =>
             {
                 // Each input mask holds one bit per input source; a checked box with Uid n sets
                 // bit n. The masks are captured by the UiInvoke lambdas below and read afterwards
@@ -516,7 +516,9 @@ namespace MELVANOR
 
                 //Start the dispatcher so our threads can execute
                 Dispatcher.Run();
-            }).Start();
+            });
+            viewerThread.SetApartmentState(ApartmentState.STA);
+            viewerThread.Start();
         }
 
         #endregion

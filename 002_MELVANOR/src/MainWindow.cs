@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using Xceed.Wpf.Toolkit;
 using System.Windows.Controls.Primitives;
 using System.Windows.Resources;
-using Xceed.Wpf.Toolkit.Core.Input;
 using Xceed.Wpf.Toolkit.Primitives;
 using System.IO;
 using Microsoft.Win32;

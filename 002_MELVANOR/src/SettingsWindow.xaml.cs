@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -21,7 +20,7 @@ namespace MELVANOR
             txtAmpName.Text = activeName;
             LoadLinks(stkAmp1, amp1, DelayQuickfind.ChannelInUse(activeModel, 1));
             LoadLinks(stkAmp2, amp2, DelayQuickfind.ChannelInUse(activeModel, 3));
-            viewer = new SettingsViewer(Application.Current.MainWindow);
+            viewer = new SettingsViewer((MainWindow)Application.Current.MainWindow);
         }
 
         /// <summary>
@@ -75,13 +74,13 @@ namespace MELVANOR
         public ChannelSettings Channel4 { get; private set; }
         public ChannelSettings Channel5 { get; private set; }
 
-        internal SettingsViewer(Window mainWindow)
+        internal SettingsViewer(MainWindow mainWindow)
         {
-            Channel1 = MainWindowChannel(mainWindow, "channel1");
-            Channel2 = MainWindowChannel(mainWindow, "channel2");
-            Channel3 = MainWindowChannel(mainWindow, "channel3");
-            Channel4 = MainWindowChannel(mainWindow, "channel4");
-            Channel5 = MainWindowChannel(mainWindow, "channel5");
+            Channel1 = mainWindow.channel1;
+            Channel2 = mainWindow.channel2;
+            Channel3 = mainWindow.channel3;
+            Channel4 = mainWindow.channel4;
+            Channel5 = mainWindow.channel5;
         }
 
         public bool CheckLevel(ChannelSettings channel)
@@ -132,16 +131,6 @@ namespace MELVANOR
             if (channel == Channel3 || channel == Channel4)
                 return amp2Links[linkType];
             return false;
-        }
-
-        /// <summary>
-        /// The dialogs also build without MainWindow's code, so its channel fields are read by
-        /// name.
-        /// </summary>
-        private static ChannelSettings MainWindowChannel(Window mainWindow, string name)
-        {
-            FieldInfo field = mainWindow.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-            return (ChannelSettings)field.GetValue(mainWindow);
         }
     }
 }
