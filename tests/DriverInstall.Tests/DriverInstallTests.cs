@@ -32,14 +32,31 @@ public class DriverInstallTests : IDisposable
 		return output;
 	}
 
-	[Fact]
-	public void StagesTheBootloaderInf()
+	// Puts an INF where DriverInstall looks for it and returns its text.
+	string WriteInf()
 	{
 		string drivers = Directory.CreateDirectory(Path.Combine(programFiles, "Syvevex Designs", "Melvanor", "Drivers")).FullName;
 		File.WriteAllText(Path.Combine(drivers, "Bootloader.inf"), "[Version]\nSignature=\"$Windows NT$\"\n");
+		return File.ReadAllText(Path.Combine(drivers, "Bootloader.inf"));
+	}
+
+	[Fact]
+	public void StagesTheBootloaderInf()
+	{
+		string inf = WriteInf();
 
 		Assert.Contains("Bootloader Driver installed successfully.", Run());
-		Assert.Equal(File.ReadAllText(Path.Combine(drivers, "Bootloader.inf")), File.ReadAllText(Path.Combine(driverStore, "oem0.inf")));
+		Assert.Equal(inf, File.ReadAllText(Path.Combine(driverStore, "oem0.inf")));
+	}
+
+	[Fact]
+	public void IdenticalInfIsNotStagedTwice()
+	{
+		WriteInf();
+		Run();
+
+		Assert.Contains("Bootloader Driver installed successfully.", Run()); // SP_COPY_NEWER
+		Assert.Equal(new[] { "oem0.inf" }, Directory.GetFiles(driverStore).Select(Path.GetFileName));
 	}
 
 	[Fact]

@@ -171,6 +171,9 @@ namespace Xceed.Wpf.Toolkit.Primitives
         private void Spinner_Spin(object sender, SpinEventArgs e)
         {
             e.Handled = true;
+            // The buttons take no focus, so the box takes it: leaving it later (LostFocus) commits the value.
+            if (textBox != null)
+                textBox.Focus();
             T current = Value ?? DefaultValue ?? default(T);
             Value = Clamp(Step(current, Increment, e.Direction == SpinDirection.Increase ? 1 : -1));
         }
