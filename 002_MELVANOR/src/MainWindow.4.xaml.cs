@@ -295,7 +295,7 @@ namespace MELVANOR
                                 {
                                     byte[] packet = GetBytes(thisPacket[i]);
 
-                                    if (ampVersion < new Version("1.1.19") || crcError)
+                                    if ((ampVersion != null && ampVersion < new Version("1.1.19")) || crcError)
                                     {
 
                                         //send a 65 byte packet

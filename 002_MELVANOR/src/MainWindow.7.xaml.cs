@@ -245,10 +245,11 @@ namespace MELVANOR
         }
         private void DoAutoSave(object sender, EventArgs e)
         {
-            // Always overwrites the same file. The folder must exist or StreamWriter throws
+            // Always overwrites the same file. The folder is created first, or StreamWriter throws
             // DirectoryNotFoundException. WriteSaveFile clears changesMade, so after an autosave
             // the save prompt is not shown until the next change.
             string autoSaveDir = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + "IQ Configuration Files" + "\\" + "Autosave.CFG";
+            Directory.CreateDirectory(Path.GetDirectoryName(autoSaveDir));
             WriteSaveFile(autoSaveDir);
         }
         private void OpenSaveFileDialog()
