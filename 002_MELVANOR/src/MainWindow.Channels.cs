@@ -58,7 +58,7 @@ namespace MELVANOR
 
         public bool CheckChannelSupport(byte channel)
         {
-            return channel >= GetFirstChannel() && channel <= GetLastChannel();
+            return DelayQuickfind.ChannelInUse(activeModel, channel);
         }
 
         public bool IsMono()
