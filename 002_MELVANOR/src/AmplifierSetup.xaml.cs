@@ -93,9 +93,10 @@ namespace MELVANOR
         }
 
         public double DelayChannel1 { get { return DelayQuickfind.ChannelDelay(distanceRef, distanceCh1, DelayUnits); } }
-        public double DelayChannel2 { get { return DelayQuickfind.ChannelDelay(distanceRef, distanceCh2, DelayUnits); } }
+        // The second channel of a bridged pair takes the first one's delay.
+        public double DelayChannel2 { get { return Amp1Bridging ? DelayChannel1 : DelayQuickfind.ChannelDelay(distanceRef, distanceCh2, DelayUnits); } }
         public double DelayChannel3 { get { return DelayQuickfind.ChannelDelay(distanceRef, distanceCh3, DelayUnits); } }
-        public double DelayChannel4 { get { return DelayQuickfind.ChannelDelay(distanceRef, distanceCh4, DelayUnits); } }
+        public double DelayChannel4 { get { return Amp2Bridging ? DelayChannel3 : DelayQuickfind.ChannelDelay(distanceRef, distanceCh4, DelayUnits); } }
         public double DelayChannel5 { get { return DelayQuickfind.ChannelDelay(distanceRef, distanceCh5, DelayUnits); } }
 
         private void Navigate(object sender, RoutedEventArgs e)

@@ -16,6 +16,9 @@ namespace MELVANOR
         private const double InchesPerMs = 13.504;
         private const double CentimetersPerMs = 34.3;
 
+        private bool amp1Bridged;
+        private bool amp2Bridged;
+
         /// <summary>
         /// delayDistances holds the five channel distances, then the reference distance, then the
         /// TimeDelayUnits.
@@ -23,14 +26,17 @@ namespace MELVANOR
         public DelayQuickfind(byte activeModel, bool amp1Bridged, bool amp2Bridged, double[] delayDistances)
         {
             InitializeComponent();
+            this.amp1Bridged = amp1Bridged;
+            this.amp2Bridged = amp2Bridged;
             LoadDelayBlock(grdDelay, distanceRef, rdoMetric, delayDistances);
             EnableChannels(grdDelay, activeModel, amp1Bridged, amp2Bridged);
         }
 
         public double DelayChannel1 { get { return ChannelDelay(distanceRef, distanceCh1, MeasurementUnits()); } }
-        public double DelayChannel2 { get { return ChannelDelay(distanceRef, distanceCh2, MeasurementUnits()); } }
+        // The second channel of a bridged pair takes the first one's delay.
+        public double DelayChannel2 { get { return amp1Bridged ? DelayChannel1 : ChannelDelay(distanceRef, distanceCh2, MeasurementUnits()); } }
         public double DelayChannel3 { get { return ChannelDelay(distanceRef, distanceCh3, MeasurementUnits()); } }
-        public double DelayChannel4 { get { return ChannelDelay(distanceRef, distanceCh4, MeasurementUnits()); } }
+        public double DelayChannel4 { get { return amp2Bridged ? DelayChannel3 : ChannelDelay(distanceRef, distanceCh4, MeasurementUnits()); } }
         public double DelayChannel5 { get { return ChannelDelay(distanceRef, distanceCh5, MeasurementUnits()); } }
 
         public byte MeasurementUnits()

@@ -182,10 +182,14 @@ namespace MELVANOR
                     // each followed by its name,value lines.
                     string[] lines = File.ReadAllLines(filename);
                     var channelSettings = new System.Collections.Generic.List<Tuple<byte, string, string>>();
+                    ChannelSettings[] channels = { channel1, channel2, channel3, channel4, channel5 };
 
                     if (lines.Length < 2 || lines[0] != "Amplifier Model") //If we don't find the model header have it return fail
                     {
                         MessageBoxWrapper.Show(this, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
+                        EnableGUI();
+                        StopBusyIndicator();
+                        loadingFile = false;
                         return;
                     }
                     else
@@ -199,6 +203,8 @@ namespace MELVANOR
                         if (wrongFile)
                         {
                             MessageBoxWrapper.Show(this, "There is no matching channel to load file into.", "Incompatible File");
+                            EnableGUI();
+                            StopBusyIndicator();
                             loadingFile = false;
                             return;
                         }
@@ -208,7 +214,6 @@ namespace MELVANOR
                         #region counting inputs into channels
                         // A "Channel N" line is stored into channel N-1's object and kept for the sends
                         // below. An "Input Mixer" line sets its check box (Tag = channel, Uid = input bit).
-                        ChannelSettings[] channels = { channel1, channel2, channel3, channel4, channel5 };
                         string section = "";
                         foreach (string line in lines)
                         {
@@ -329,6 +334,13 @@ namespace MELVANOR
                                     UiInvoke(() => SendSpeakerLocation(activeSerialNumber, 1, Convert.ToByte(channel2.GetByName("Location"))));
                                 }
 
+                                // Shows what was loaded. The delay boxes send nothing while
+                                // loadingFile is set.
+                                foreach (DoubleUpDown delayBox in grdDelay.Children.OfType<DoubleUpDown>())
+                                {
+                                    delayBox.Value = channels[Convert.ToByte(delayBox.Tag)].GetByName(delayBox.Name);
+                                }
+                                RefreshChannels();
                                 UiInvoke(() => EnableGUI());
                                 StopBusyIndicator();
                                 loadingFile = false;
@@ -651,8 +663,18 @@ namespace MELVANOR
                     workerReset.DoWork += delegate
                     {
                         UiInvoke(() => algorithmDelay.Opacity = .4);
-                        UiInvoke(() => ResetInputMixer());
-                        SendResetInputMixer();
+                        // Only the shown channel's mixer returns to its own input.
+                        UiInvoke(() =>
+                        {
+                            foreach (CheckBox item in grdMapping.Children.OfType<CheckBox>())
+                            {
+                                if (Convert.ToByte(item.Tag) == activeChannel)
+                                {
+                                    item.IsChecked = Convert.ToByte(item.Uid) == activeChannel;
+                                }
+                            }
+                        });
+                        SendInputMixer(activeSerialNumber, activeChannel, (byte)(1 << activeChannel));
                         SendGainPacket(activeSerialNumber, activeChannel, 0);
                         SendResetEQ(activeSerialNumber, activeChannel);
                         SendXoverPacket(activeSerialNumber, activeChannel, 1, defaultHighFreq);
