@@ -38,12 +38,16 @@ namespace MELVANOR
             foreach (ComboBoxItem modelItem in cmboModel.Items)
             {
                 if (Convert.ToByte(modelItem.Tag) == model)
+                {
                     cmboModel.SelectedItem = modelItem;
+                }
             }
             chkAmp1Bridged.IsChecked = amp1Bridged;
             chkAmp2Bridged.IsChecked = amp2Bridged;
             foreach (ComboBox location in grdLocations.Children.OfType<ComboBox>())
+            {
                 location.ItemsSource = LocationNames;
+            }
             // The same default locations as ResetGUI.
             cmboLocCh1.SelectedIndex = SpeakerLocation.tweeterLF;
             cmboLocCh2.SelectedIndex = SpeakerLocation.tweeterRF;
@@ -102,7 +106,9 @@ namespace MELVANOR
         private void Navigate(object sender, RoutedEventArgs e)
         {
             if (Convert.ToByte(((Button)sender).Tag) == GUIButtons.previous)
+            {
                 walkthroughState--;
+            }
             else if (walkthroughState == WalkthroughState.finished)
             {
                 FileString = "";
@@ -110,7 +116,9 @@ namespace MELVANOR
                 return;
             }
             else
+            {
                 walkthroughState++;
+            }
             ShowPage();
         }
 
@@ -121,16 +129,22 @@ namespace MELVANOR
         {
             byte model = SimulationModel;
             foreach (FrameworkElement page in grdPages.Children)
+            {
                 page.Visibility = Convert.ToByte(page.Tag) == walkthroughState ? Visibility.Visible : Visibility.Collapsed;
+            }
             btnPrevious.IsEnabled = walkthroughState != WalkthroughState.walkthroughWelcome;
             btnNext.Content = walkthroughState == WalkthroughState.finished ? "Finish" : "Next >";
 
             chkAmp1Bridged.IsEnabled = DelayQuickfind.ChannelInUse(model, 1);
             chkAmp2Bridged.IsEnabled = DelayQuickfind.ChannelInUse(model, 3);
             if (!chkAmp1Bridged.IsEnabled)
+            {
                 chkAmp1Bridged.IsChecked = false;
+            }
             if (!chkAmp2Bridged.IsEnabled)
+            {
                 chkAmp2Bridged.IsChecked = false;
+            }
             cmboAmp2Source.IsEnabled = DelayQuickfind.ChannelInUse(model, 2);
             cmboSubSource.IsEnabled = DelayQuickfind.ChannelInUse(model, 2) && DelayQuickfind.ChannelInUse(model, 4);
             DelayQuickfind.EnableChannels(grdLocations, model, Amp1Bridging, Amp2Bridging);

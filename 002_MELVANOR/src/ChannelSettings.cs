@@ -29,9 +29,9 @@ namespace MELVANOR
         }
 
         /// <summary>
-        /// Copies one part of the settings to target. The section numbers are the LinkType codes:
-        /// 0 level, 1 crossover, 2 EQ, 3 time delay (its keys differ per channel, so nothing is
-        /// copied), 4 compression, 5 input mixer, 6 EQ bypass.
+        /// Copies one part of the settings to target: 0 level, 1 crossover, 2 EQ, 3 time delay
+        /// (its keys differ per channel, so nothing is copied), 4 compression, 5 input mixer,
+        /// 6 EQ bypass. All but 5 are the LinkType codes; LinkType 5 is Bridged.
         /// </summary>
         public void CopyTo(ChannelSettings target, int section)
         {
@@ -45,12 +45,14 @@ namespace MELVANOR
                     break;
                 case LinkType.EQ:
                     for (int i = Sliders.slider20; i <= Sliders.slider20K; i++)
+                    {
                         CopyKeys(target, "slider" + i);
+                    }
                     break;
                 case LinkType.Compression:
                     CopyKeys(target, "intAttack", "intRelease", "doubleThreshold", "txtRatio");
                     break;
-                case 5:
+                case 5: //input mixer
                     target.Rca0 = Rca0;
                     target.Rca1 = Rca1;
                     target.Rca2 = Rca2;
@@ -68,7 +70,9 @@ namespace MELVANOR
             foreach (string name in names)
             {
                 if (values.TryGetValue(name, out value))
+                {
                     target.values[name] = value;
+                }
             }
         }
 

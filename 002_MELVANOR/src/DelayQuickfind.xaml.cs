@@ -96,7 +96,9 @@ namespace MELVANOR
         internal static void LoadDelayBlock(Panel grdDelay, DoubleUpDown distanceRef, RadioButton rdoMetric, double[] delayDistances)
         {
             foreach (DoubleUpDown distance in grdDelay.Children.OfType<DoubleUpDown>())
+            {
                 distance.Value = delayDistances[Convert.ToByte(distance.Tag)];
+            }
             distanceRef.Value = delayDistances[5];
             rdoMetric.IsChecked = delayDistances[6] == TimeDelayUnits.Metric;
         }

@@ -3,6 +3,7 @@
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -181,7 +182,7 @@ namespace MELVANOR
                     // Model", "Channel 1".."Channel 5", "Input Mixer", ..., "Speaker Locations"),
                     // each followed by its name,value lines.
                     string[] lines = File.ReadAllLines(filename);
-                    var channelSettings = new System.Collections.Generic.List<Tuple<byte, string, string>>();
+                    var channelSettings = new List<Tuple<byte, string, string>>();
                     ChannelSettings[] channels = { channel1, channel2, channel3, channel4, channel5 };
 
                     if (lines.Length < 2 || lines[0] != "Amplifier Model") //If we don't find the model header have it return fail
@@ -212,8 +213,9 @@ namespace MELVANOR
                         DisableGUI();
 
                         #region counting inputs into channels
-                        // A "Channel N" line is stored into channel N-1's object and kept for the sends
-                        // below. An "Input Mixer" line sets its check box (Tag = channel, Uid = input bit).
+                        // A "Channel N" line is stored into channel N-1's object and kept for the
+                        // sends below. An "Input Mixer" line sets its check box (Tag = channel,
+                        // Uid = input bit).
                         string section = "";
                         foreach (string line in lines)
                         {

@@ -7,8 +7,8 @@ namespace MELVANOR
 {
     /// <summary>
     /// Channel helpers of the read-back chain and of the packet guards. The channels of a model:
-    /// models 1 and 2 (mono) use channel 4 only, model 3 channels 0 and 1, model 4 channels 0 to 3,
-    /// and any other model channels 0 to 4.
+    /// models 1 and 2 (mono) use channel 4 only, model 3 channels 0 and 1, model 4 channels 0
+    /// to 3, and any other model channels 0 to 4.
     /// </summary>
     public partial class MainWindow : Window
     {

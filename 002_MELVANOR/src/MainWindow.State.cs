@@ -120,8 +120,8 @@ namespace MELVANOR
         private int longTimeout;
         private double autoSaveIntervalMinutes = 5;
 
-        // Created here so that they exist before InitializeComponent raises any handler. The Elapsed
-        // handlers are attached in Window_ContentRendered.
+        // Created here so that they exist before InitializeComponent raises any handler. The
+        // Elapsed handlers are attached in Window_ContentRendered.
         private System.Timers.Timer usbTimer = new System.Timers.Timer(100);
         private System.Timers.Timer pollTimeout = new System.Timers.Timer(1000);
         private System.Timers.Timer ackTimeout = new System.Timers.Timer(100);

@@ -50,7 +50,9 @@ namespace MELVANOR
         public static MessageBoxResult Show(Window owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
             if (!owner.Dispatcher.CheckAccess())
+            {
                 return owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => Show(owner, messageBoxText, caption, button, icon)));
+            }
             Interlocked.Increment(ref openCount);
             try
             {

@@ -104,9 +104,8 @@ namespace MELVANOR
         }
 
         /// <summary>
-        /// The mixer inputs (Rca flags) are the part ChannelSettings.CopyTo copies under section 5.
-        /// No box of this dialog carries Tag 5 (AmpList8_checkClicked would count it as crossover),
-        /// so the dialog changes no input and no mixer packet follows.
+        /// Whether the channel's amp shares its mixer inputs (ChannelSettings.CopyTo section 5).
+        /// The dialog has no box for it, so this is false and no mixer packet follows.
         /// </summary>
         public bool CheckRca(ChannelSettings channel)
         {
@@ -116,9 +115,13 @@ namespace MELVANOR
         internal void ReadLinks(Panel stkAmp1, Panel stkAmp2)
         {
             foreach (CheckBox link in stkAmp1.Children.OfType<CheckBox>())
+            {
                 amp1Links[Convert.ToByte(link.Tag)] = link.IsChecked == true;
+            }
             foreach (CheckBox link in stkAmp2.Children.OfType<CheckBox>())
+            {
                 amp2Links[Convert.ToByte(link.Tag)] = link.IsChecked == true;
+            }
         }
 
         /// <summary>
@@ -127,9 +130,13 @@ namespace MELVANOR
         private bool CheckLink(ChannelSettings channel, byte linkType)
         {
             if (channel == Channel1 || channel == Channel2)
+            {
                 return amp1Links[linkType];
+            }
             if (channel == Channel3 || channel == Channel4)
+            {
                 return amp2Links[linkType];
+            }
             return false;
         }
     }

@@ -40,8 +40,6 @@ namespace Xceed.Wpf.Toolkit
         }
     }
 
-    [TemplatePart(Name = "PART_IncreaseButton", Type = typeof(ButtonBase))]
-    [TemplatePart(Name = "PART_DecreaseButton", Type = typeof(ButtonBase))]
     public class ButtonSpinner : Spinner
     {
         public static readonly DependencyProperty ShowButtonSpinnerProperty = DependencyProperty.Register("ShowButtonSpinner", typeof(bool), typeof(ButtonSpinner), new PropertyMetadata(true));

@@ -2,7 +2,8 @@
  * INF in the driver store). Built as libsetupapi.so, which Mono loads for "setupapi.dll" from
  * LD_LIBRARY_PATH. Settings (environment variables):
  *   SETUPAPI_PROGRAMFILES  folder a Windows path's root stands for (default /opt/ProgramFiles)
- *   SETUPAPI_INFDIR        the driver store the INF is staged in as oemN.inf (default /opt/DriverStore) */
+ *   SETUPAPI_INFDIR        the driver store the INF is staged in as oemN.inf
+ *                          (default /opt/DriverStore) */
 #include <errno.h>
 #include <stdio.h>
 #include <stdlib.h>

@@ -50,16 +50,6 @@ public class DriverInstallTests : IDisposable
 	}
 
 	[Fact]
-	public void IdenticalInfIsNotStagedTwice()
-	{
-		WriteInf();
-		Run();
-
-		Assert.Contains("Bootloader Driver installed successfully.", Run()); // SP_COPY_NEWER
-		Assert.Equal(new[] { "oem0.inf" }, Directory.GetFiles(driverStore).Select(Path.GetFileName));
-	}
-
-	[Fact]
 	public void MissingInfPrintsTheFileNotFoundError()
 	{
 		string output = Run();

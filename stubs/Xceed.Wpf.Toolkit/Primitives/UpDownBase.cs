@@ -6,12 +6,9 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace Xceed.Wpf.Toolkit.Primitives
 {
-    [TemplatePart(Name = "PART_TextBox", Type = typeof(TextBox))]
-    [TemplatePart(Name = "PART_Spinner", Type = typeof(Spinner))]
     public abstract class UpDownBase<T> : Control where T : struct, IComparable<T>, IFormattable
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(T?), typeof(UpDownBase<T>), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged));
@@ -89,21 +86,11 @@ namespace Xceed.Wpf.Toolkit.Primitives
 
         public override void OnApplyTemplate()
         {
-            if (textBox != null)
-            {
-                textBox.LostFocus -= TextBox_LostFocus;
-                textBox.KeyDown -= TextBox_KeyDown;
-            }
-            if (spinner != null)
-                spinner.Spin -= Spinner_Spin;
             base.OnApplyTemplate();
             textBox = GetTemplateChild("PART_TextBox") as TextBox;
             spinner = GetTemplateChild("PART_Spinner") as Spinner;
             if (textBox != null)
-            {
                 textBox.LostFocus += TextBox_LostFocus;
-                textBox.KeyDown += TextBox_KeyDown;
-            }
             if (spinner != null)
                 spinner.Spin += Spinner_Spin;
         }
@@ -116,7 +103,8 @@ namespace Xceed.Wpf.Toolkit.Primitives
             upDown.RaiseEvent(new RoutedPropertyChangedEventArgs<object>(e.OldValue, e.NewValue, ValueChangedEvent));
         }
 
-        // Typed text sets Value as soon as it parses; an empty or unparsable text leaves Value as it is.
+        // Typed text sets Value as soon as it parses; an empty or unparsable text leaves Value as
+        // it is.
         private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             UpDownBase<T> upDown = (UpDownBase<T>)d;
@@ -156,22 +144,17 @@ namespace Xceed.Wpf.Toolkit.Primitives
             return value;
         }
 
-        // Leaving the box or pressing Enter shows the value that typing left, e.g. after clamping.
+        // Leaving the box shows the value that typing left, e.g. after clamping.
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             ShowValue();
         }
 
-        private void TextBox_KeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key == Key.Enter)
-                ShowValue();
-        }
-
         private void Spinner_Spin(object sender, SpinEventArgs e)
         {
             e.Handled = true;
-            // The buttons take no focus, so the box takes it: leaving it later (LostFocus) commits the value.
+            // The buttons take no focus, so the box takes it: leaving it later (LostFocus) commits
+            // the value.
             if (textBox != null)
                 textBox.Focus();
             T current = Value ?? DefaultValue ?? default(T);

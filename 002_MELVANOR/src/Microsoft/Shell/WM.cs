@@ -1,8 +1,7 @@
 namespace Microsoft.Shell
 {
     /// <summary>
-    /// Win32 window messages, the message type of NativeMethods.MessageHandler. No message is
-    /// handled yet, so no member is declared.
+    /// Win32 window messages, the message type of NativeMethods.MessageHandler.
     /// </summary>
     internal enum WM
     {
