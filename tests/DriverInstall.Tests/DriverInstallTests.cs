@@ -32,18 +32,13 @@ public class DriverInstallTests : IDisposable
 		return output;
 	}
 
-	// Puts an INF where DriverInstall looks for it and returns its text.
-	string WriteInf()
-	{
-		string drivers = Directory.CreateDirectory(Path.Combine(programFiles, "Syvevex Designs", "Melvanor", "Drivers")).FullName;
-		File.WriteAllText(Path.Combine(drivers, "Bootloader.inf"), "[Version]\nSignature=\"$Windows NT$\"\n");
-		return File.ReadAllText(Path.Combine(drivers, "Bootloader.inf"));
-	}
-
 	[Fact]
 	public void StagesTheBootloaderInf()
 	{
-		string inf = WriteInf();
+		// The INF where DriverInstall looks for it.
+		string inf = "[Version]\nSignature=\"$Windows NT$\"\n";
+		string drivers = Directory.CreateDirectory(Path.Combine(programFiles, "Syvevex Designs", "Melvanor", "Drivers")).FullName;
+		File.WriteAllText(Path.Combine(drivers, "Bootloader.inf"), inf);
 
 		Assert.Contains("Bootloader Driver installed successfully.", Run());
 		Assert.Equal(inf, File.ReadAllText(Path.Combine(driverStore, "oem0.inf")));
