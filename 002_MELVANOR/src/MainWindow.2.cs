@@ -30,6 +30,8 @@ namespace MELVANOR
             // amplifiers already listed are skipped further down rather than added twice.
             memberIndex = 0;
             bool success;
+            // The member index last polled again after a timeout; each index gets one retry.
+            int retriedIndex = -1;
 
             // The loop ends when memberIndex reaches FILE_ATTRIBUTE_NORMAL, or earlier when a
             // bootloader device matches or a read returns an error code.
@@ -131,6 +133,11 @@ namespace MELVANOR
                                 WriteOutputString(string.Format("deviceNameList Count: {0} - deviceIndexList Count: {1}", deviceNameList.Count, deviceIndexList.Count));
 
                                 #region Scan Timed Out
+                                // The timed-out device's handles are the last entries, removed
+                                // below, so they are closed here.
+                                deviceHandle.Close();
+                                readHandle.Close();
+
                                 // When the timed-out device is the only entry, clearing the lists
                                 // removes it, and deviceFound is reset because no amplifier is
                                 // left. With other amplifiers still listed, deviceFound stays
@@ -151,8 +158,13 @@ namespace MELVANOR
                                 }
 
                                 // This cancels the increment at the end of the loop, so the same
-                                // member index is opened and polled again.
-                                memberIndex--;
+                                // member index is opened and polled again. A second timeout on it
+                                // moves on to the next index.
+                                if (retriedIndex != memberIndex)
+                                {
+                                    retriedIndex = memberIndex;
+                                    memberIndex--;
+                                }
 
                                 WriteOutputString("Device Polling Timed Out.");
                                 #endregion
@@ -166,6 +178,12 @@ namespace MELVANOR
 
                             // The blank line separates each device's entries in the output log.
                             WriteOutputString(string.Empty);
+                        }
+                        else
+                        {
+                            //Close the device handle and read handle for this open device
+                            deviceHandle.Close();
+                            readHandle.Close();
                         }
                     }
                     else

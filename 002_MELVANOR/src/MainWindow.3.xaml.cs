@@ -334,8 +334,8 @@ namespace MELVANOR
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, buffer, 3, serialNumber.Length);
             buffer[17] = channel;
             buffer[18] = speakerLocation;
-            // This resends until WaitForAckFailed returns false, with no retry limit, so the
-            // caller blocks for as long as the device keeps failing to acknowledge.
+            // This resends until WaitForAckFailed returns false, so the caller blocks until the
+            // device acknowledges or WaitForAckFailed gives up after ackRetries timeouts.
             do
             {
                 SendUSB(buffer);

@@ -404,8 +404,8 @@ namespace MELVANOR
                 usbPacket[20] = (byte)(n2 >> 8);     //Compression Value 2
                 usbPacket[21] = (byte)(n2);          //Compression Value 3
 
-                // Resends until WaitForAckFailed reports success. This blocks the calling thread
-                // for as long as that takes.
+                // Resends until WaitForAckFailed returns false: acknowledged, or given up after
+                // ackRetries timeouts. This blocks the calling thread for as long as that takes.
                 do
                 {
                     SendUSB(usbPacket);

@@ -118,6 +118,7 @@ namespace MELVANOR
         private int pollingTimeout;
         private int retryCount;
         private int longTimeout;
+        private int ackTimeouts;
         private double autoSaveIntervalMinutes = 5;
 
         // Created here so that they exist before InitializeComponent raises any handler. The

@@ -749,8 +749,8 @@ namespace MELVANOR
             //Put in the new values
             b[20] = (byte)(freq2 >> 16); b[21] = (byte)(freq2 >> 8); b[22] = (byte)(freq2);
 
-            // Resends the identical frame until WaitForAckFailed returns false. There is no retry
-            // count, so the caller stays in this loop for as long as acknowledgements fail.
+            // Resends the identical frame until WaitForAckFailed returns false, which it does
+            // once the frame is acknowledged or has timed out ackRetries times in a row.
             do
             {
                 SendUSB(b);

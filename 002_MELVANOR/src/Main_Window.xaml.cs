@@ -24,7 +24,7 @@ namespace MELVANOR
         {
             busBusy = false;
             //Called when USB Data has been received
-            if (receivedArray[1] != 0xFF && receivedArray[2] != 0x55)
+            if (receivedArray[1] != 0xFF || receivedArray[2] != 0x55)
             {
                 // The timeout timers are stopped only after the header check, so a rejected packet
                 // leaves the pending timeout running.
@@ -248,8 +248,9 @@ namespace MELVANOR
                     builder.Clear();
                     try
                     {
-                        // The version text starts at byte 18. An empty or malformed string that
-                        // throws ArgumentException makes the version be requested again.
+                        // The version text starts at byte 18. An empty or malformed string, which
+                        // Version rejects with an ArgumentException or FormatException, makes the
+                        // version be requested again.
                         for (i = 18; i < receivedArray.Length; i++)
                         {
                             if (receivedArray[i] == 0)
@@ -267,7 +268,7 @@ namespace MELVANOR
                         WriteOutputString(string.Format("Process FW Version: v{0}", builder.ToString()));
                         ampVersion = new Version(builder.ToString());
                     }
-                    catch (ArgumentException)
+                    catch (Exception versionError) when (versionError is ArgumentException || versionError is FormatException)
                     {
                         WriteOutputString("Process FW Version Failed, retrying");
                         RequestFWVersion(activeSerialNumber);
@@ -728,8 +729,10 @@ namespace MELVANOR
         {
 
             // ackReceived is not cleared here. It must be false before the call, or the loop ends
-            // at once. A true return means the wait timed out.
+            // at once. A true return means the wait timed out and the caller resends; after
+            // ackRetries timeouts in a row it returns false, so the frame is given up.
             nAck = false;
+            longTimeout = 0;
             ackTimeout.Start();
             WriteOutputString("Waiting For Ack");
             while (!ackReceived)
@@ -738,14 +741,21 @@ namespace MELVANOR
             }
             WriteOutputString("Ack received");
             ackTimeout.Stop();
+            ackTimeouts = nAck ? ackTimeouts + 1 : 0;
+            if (ackTimeouts >= ackRetries)
+            {
+                WriteOutputString("No acknowledgement, giving up");
+                ackTimeouts = 0;
+                return false;
+            }
             return nAck;
         }
 
         private void AckTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // The long wait applies only when all three operations are flagged. It allows 300
-            // timer ticks before giving up. Any other wait gives up on the first tick.
-            if (factoryResetRunning && EQResetRunning && EQDefeatUpdating)
+            // The long wait applies while a factory reset, EQ reset or EQ defeat is flagged. It
+            // allows 300 timer ticks before giving up. Any other wait gives up on the first tick.
+            if (factoryResetRunning || EQResetRunning || EQDefeatUpdating)
             {
                 longTimeout++;
                 if (longTimeout == 300)
