@@ -32,6 +32,12 @@ namespace MELVANOR
                 return;
             }
 
+            // A cleared box has no value, so nothing is moved or stored.
+            if (doubleUpDown.Value == null)
+            {
+                return;
+            }
+
             // The handle is looked up by name, so the literal must match the Thumb's name in the
             // XAML.
             Thumb hndlComp0 = (Thumb)cnvsCompHandles.FindName("hndlComp0");
@@ -111,6 +117,12 @@ namespace MELVANOR
                 return;
             }
 
+            // A cleared box has no value, so nothing is moved or stored.
+            if (doubleUpDown.Value == null)
+            {
+                return;
+            }
+
             Thumb hndlComp0 = (Thumb)cnvsCompHandles.FindName("hndlComp0");
 
             if (doubleComp0X.Value < -80 && doubleComp0X.Value != null)
@@ -136,6 +148,12 @@ namespace MELVANOR
                 return;
             }
 
+            // A cleared box has no value, so nothing is moved or stored.
+            if (doubleUpDown.Value == null)
+            {
+                return;
+            }
+
             Thumb hndlComp1 = (Thumb)cnvsCompHandles.FindName("hndlComp1");
 
             if (doubleComp1Y.Value < -80 && doubleComp1Y.Value != null)
@@ -157,6 +175,8 @@ namespace MELVANOR
             if (loadingChannel) { return; }
 
             IntegerUpDown intUpDown = (IntegerUpDown)sender;
+            // A cleared box has no value, so nothing is stored or sent.
+            if (intUpDown.Value == null) { return; }
             string sender_name = intUpDown.Name;
 
             switch (activeChannel)

@@ -375,7 +375,8 @@ namespace MELVANOR
 
             string name = current.Uid;
             
-            // An empty box reaches SendXoverPacket as 0 and is sent as that side's edge frequency.
+            // An empty box reaches SendXoverPacket as 0 and is sent as that side's edge frequency;
+            // the channel stores it as 0.
             UpdateEQGraph();
 
             //Update Device Registers
@@ -385,35 +386,35 @@ namespace MELVANOR
             switch (activeChannel)
             {
                 case 0:
-                    channel1.SetByName(name, current.Value.Value);
+                    channel1.SetByName(name, current.Value.GetValueOrDefault());
                     if (amp1.Bridged || CheckAmp1Linking(1))
                     {
                         channel1.CopyTo(channel2, 1);
                     }
                     break;
                 case 1:
-                    channel2.SetByName(name, current.Value.Value);
+                    channel2.SetByName(name, current.Value.GetValueOrDefault());
                     if (amp1.Bridged || CheckAmp1Linking(1))
                     {
                         channel2.CopyTo(channel1, 1);
                     }
                     break;
                 case 2:
-                    channel3.SetByName(name, current.Value.Value);
+                    channel3.SetByName(name, current.Value.GetValueOrDefault());
                     if (amp2.Bridged || CheckAmp2Linking(1))
                     {
                         channel3.CopyTo(channel4, 1);
                     }
                     break;
                 case 3:
-                    channel4.SetByName(name, current.Value.Value);
+                    channel4.SetByName(name, current.Value.GetValueOrDefault());
                     if (amp2.Bridged || CheckAmp2Linking(1))
                     {
                         channel4.CopyTo(channel3, 1);
                     }
                     break;
                 case 4:
-                    channel5.SetByName(name, current.Value.Value);
+                    channel5.SetByName(name, current.Value.GetValueOrDefault());
                     break;
             }
 
