@@ -357,6 +357,16 @@ namespace MELVANOR
                 delegate(object backgroundSender, RunWorkerCompletedEventArgs e)
                 {
                     wrongFile = false;
+                    // A file that cannot be read or parsed ends the load here, like a file
+                    // without the model header.
+                    if (e.Error != null)
+                    {
+                        WriteOutputString(string.Format("Loading the file failed: {0}", e.Error.Message));
+                        MessageBoxWrapper.Show(this, "File selected is not an acceptable IQ configuration file.", "Incompatible File");
+                        EnableGUI();
+                        StopBusyIndicator();
+                        loadingFile = false;
+                    }
                 });
 
             DisableGUI();

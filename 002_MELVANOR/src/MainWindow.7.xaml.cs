@@ -144,7 +144,7 @@ namespace MELVANOR
                     channel4.SetByName(setting, config.HighPassChannel4 == 0 ? 0 : 2);
                     // SelectedItem must be set, or ToString throws NullReferenceException.
                     if (config.cmboLocCh5.SelectedItem.ToString().Contains("Center Channel"))
-                        channel5.SetByName(setting, config.LowPassChannel5 == 0 ? 1 : 2);
+                        channel5.SetByName(setting, config.HighPassChannel5 == 0 ? 1 : 2);
                     else
                         channel5.SetByName(setting, config.HighPassChannel5 == 0 ? 1 : 4);
                     setting = "lowPassSlopeIndex";
@@ -215,8 +215,9 @@ namespace MELVANOR
             changesMade = true;
         }
         /// <summary>
-        /// Returns false only when the user picks Cancel. Yes (after writing), No, or no pending
-        /// changes all return true.
+        /// Returns false when the user picks Cancel, or picks Yes and the changes are not written
+        /// (the file dialog was cancelled). Yes after writing, No, or no pending changes return
+        /// true.
         /// </summary>
         private bool CheckConfigNeedsSave()
         {
@@ -230,7 +231,7 @@ namespace MELVANOR
                     if (saveText == "" || saveText == null)
                         OpenSaveFileDialog();
                     WriteSaveFile(saveText);
-                    return true;
+                    return !changesMade;
                 }
                 else if (result == MessageBoxResult.Cancel)
                     return false;
@@ -246,11 +247,13 @@ namespace MELVANOR
         private void DoAutoSave(object sender, EventArgs e)
         {
             // Always overwrites the same file. The folder is created first, or StreamWriter throws
-            // DirectoryNotFoundException. WriteSaveFile clears changesMade, so after an autosave
-            // the save prompt is not shown until the next change.
+            // DirectoryNotFoundException. WriteSaveFile clears changesMade; it is set back, since
+            // the autosave file is not the user's file and the save prompt must still come.
             string autoSaveDir = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + "IQ Configuration Files" + "\\" + "Autosave.CFG";
             Directory.CreateDirectory(Path.GetDirectoryName(autoSaveDir));
+            bool unsavedChanges = changesMade;
             WriteSaveFile(autoSaveDir);
+            changesMade = unsavedChanges;
         }
         private void OpenSaveFileDialog()
         {
@@ -535,6 +538,9 @@ namespace MELVANOR
             if (tWizard.ShowDialog().Value)
             {
                 StartBusyIndicator("Configuring Amplifier...");
+                // Set before the delay controls change below, so TimeDelayChanged starts no
+                // delayTimer of its own; it stays true until the thread has sent the delays.
+                loadingFile = true;
                 //Set misc distance data.
                 delayDistances[0] = (double)tWizard.distanceCh1.Value.Value;
                 delayDistances[1] = (double)tWizard.distanceCh2.Value.Value;
@@ -579,9 +585,6 @@ namespace MELVANOR
                 }
                 viewerThread = new Thread(new ThreadStart(() =>
                 {
-                    // Set only inside the thread, after the controls above were already updated.
-                    loadingFile = true;
-
                     SendTimeDelayPacket(activeSerialNumber, 0, channel1.GetByName("delayCh1Val"));
                     SendTimeDelayPacket(activeSerialNumber, 1, channel2.GetByName("delayCh2Val"));
                     SendTimeDelayPacket(activeSerialNumber, 2, channel3.GetByName("delayCh3Val"));

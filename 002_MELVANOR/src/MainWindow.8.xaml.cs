@@ -176,6 +176,13 @@ namespace MELVANOR
 
             Slider thisBox = (Slider)sender;
 
+            // A change of another slider that the timer has not sent yet is sent now, before this
+            // slider takes its place.
+            if (eqTimer.Enabled && activeSlider != Convert.ToByte(thisBox.TabIndex))
+            {
+                EQTimer_Elapsed(eqTimer, null);
+            }
+
             activeSlider = Convert.ToByte(thisBox.TabIndex);
             activeSliderValue = thisBox.Value;
 
@@ -183,9 +190,8 @@ namespace MELVANOR
 
             if (loadingChannel == false)
             {
-                // The timer only starts if it is not already running. A burst of changes therefore
-                // yields one packet, carrying whichever slider and value are recorded when it
-                // fires.
+                // The timer only starts if it is not already running. A burst of changes to one
+                // slider therefore yields one packet, carrying the value recorded when it fires.
                 if (eqTimer.Enabled == false && EQResetRunning == false && EQDefeatUpdating == false && loadingFile == false)
                 {
                     eqTimer.Start();

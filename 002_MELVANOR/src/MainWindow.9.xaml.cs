@@ -185,9 +185,10 @@ namespace MELVANOR
                 if (File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"\Preferences\melvanorPrefs.prf"))
                 {//read last selected incrementing value
                     StreamReader readPref = new StreamReader(System.AppDomain.CurrentDomain.BaseDirectory + @"\Preferences\melvanorPrefs.prf");
-                    // The first line must hold a number in invariant format, such as 0.05.
-                    // Window_Closing writes it back in the same format.
-                    delayIncrementValue = double.Parse(readPref.ReadLine(), System.Globalization.CultureInfo.InvariantCulture);
+                    // The first line holds a number in invariant format, such as 0.05, as
+                    // Window_Closing writes it. A blank or unreadable line gives 0, which is
+                    // replaced by the default below.
+                    double.TryParse(readPref.ReadLine(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delayIncrementValue);
                     if (delayIncrementValue == 0)
                     {//set this to the default if it was never set from being blank
                         delayIncrementValue = delayIncrementValue = 0.02;
