@@ -452,7 +452,7 @@ namespace MELVANOR
             try
             {
                 // Load the XML file from the update location.
-                string ThisFile = "http://www.updates.example/app/misc/melvanor/update/tweequpdate.xml";
+                string ThisFile = "https://www.updates.example/app/misc/melvanor/update/tweequpdate.xml";
                 reader = new XmlTextReader(ThisFile);
                 // A document carrying a DTD throws here and is handled like any other read
                 // failure: no update is offered.
