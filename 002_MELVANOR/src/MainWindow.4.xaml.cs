@@ -367,12 +367,19 @@ namespace MELVANOR
                     }
                 };
 
-                completeDownload.RunWorkerCompleted += delegate
+                completeDownload.RunWorkerCompleted += delegate (object downloadSender, RunWorkerCompletedEventArgs f)
                 {
                     byte error = 0;
                     bool result2 = false;
 
-                    if (ampVersion == null || ampVersion > new Version("1.1.37"))
+                    // A download that failed part way (the file could not be read, or a packet
+                    // threw) sends no completion packet and is reset as unsuccessful.
+                    if (f.Error != null)
+                    {
+                        WriteOutputString(string.Format("Firmware download failed: {0}", f.Error.Message));
+                        error = 1;
+                    }
+                    else if (ampVersion == null || ampVersion > new Version("1.1.37"))
                     {
                         if (!completionData)
                         {
@@ -451,6 +458,10 @@ namespace MELVANOR
                                     SerialInit(amp1.Digital);
                                     LoadNewFirmware();
                                 }
+                                else
+                                {
+                                    ResetAmplifier(true, crcError);
+                                }
                             }
                             else
                             {
@@ -458,6 +469,10 @@ namespace MELVANOR
                                 {
                                     SerialInit(amp1.Analog);
                                     LoadNewFirmware();
+                                }
+                                else
+                                {
+                                    ResetAmplifier(true, crcError);
                                 }
                             }
                         }
@@ -470,6 +485,10 @@ namespace MELVANOR
                                     SerialInit(amp2.Digital);
                                     LoadNewFirmware();
                                 }
+                                else
+                                {
+                                    ResetAmplifier(true, crcError);
+                                }
                             }
                             else
                             {
@@ -477,6 +496,10 @@ namespace MELVANOR
                                 {
                                     SerialInit(amp2.Analog);
                                     LoadNewFirmware();
+                                }
+                                else
+                                {
+                                    ResetAmplifier(true, crcError);
                                 }
                             }
                         }
