@@ -80,10 +80,10 @@ namespace MELVANOR
                 // different folders map to one temp file. An existing file is reused as it is.
                 var tempPath = Path.Combine(this.TempDirectory, Path.GetFileName(uri.ToString()));
                 if (!File.Exists(tempPath)) {
-                    Stream stream = Application.GetResourceStream(uri).Stream;
-                    var fileStream = File.Create(tempPath);
-                    stream.CopyTo(fileStream);
-                    fileStream.Close();
+                    using (Stream stream = Application.GetResourceStream(uri).Stream)
+                    using (var fileStream = File.Create(tempPath)) {
+                        stream.CopyTo(fileStream);
+                    }
                 }
                 
                 var newUri = new Uri(tempPath, UriKind.Absolute);
@@ -182,23 +182,27 @@ namespace MELVANOR
             Assembly MyAssembly = Assembly.GetCallingAssembly();
             string toFind = MyAssembly.GetName().Name + ".g.resources";
             System.IO.Stream MyFileStream = MyAssembly.GetManifestResourceStream(toFind);
-            System.Resources.ResourceReader MyResourceStream = new ResourceReader(MyFileStream);
-            var mythemes = from p in MyResourceStream.OfType<DictionaryEntry>()
-                           let theme = (string)p.Key
-                           where theme.StartsWith(folder)
-                           select theme.Substring(folder.Length);
-            return mythemes.ToArray();
+            // Disposing the reader closes the resource stream too.
+            using (System.Resources.ResourceReader MyResourceStream = new ResourceReader(MyFileStream))
+            {
+                var mythemes = from p in MyResourceStream.OfType<DictionaryEntry>()
+                               let theme = (string)p.Key
+                               where theme.StartsWith(folder)
+                               select theme.Substring(folder.Length);
+                return mythemes.ToArray();
+            }
         }
 
         public void Dispose()
         {
             // Cleanup runs only if a temp directory was created. Errors are swallowed so that
-            // closing never throws.
+            // closing never throws. It runs from Window_Closing, where the window is already
+            // closing; the player is closed so that it lets go of the audio file.
             if (this.TempDirectory != null)
             {
                 try
                 {
-                    this.Close();
+                    mediaPlayer.Close();
                     var files = Directory.GetFiles(this.TempDirectory);
                     foreach (var f in files)
                         File.Delete(f);
