@@ -26,14 +26,8 @@ namespace MELVANOR
             DoubleUpDown doubleUpDown = (DoubleUpDown)sender;
 
             // ValueChanged can fire while the XAML is still loading, before cnvsCompHandles is
-            // assigned.
-            if (cnvsCompHandles == null)
-            {
-                return;
-            }
-
-            // A cleared box has no value, so nothing is moved or stored.
-            if (doubleUpDown.Value == null)
+            // assigned. A cleared box has no value, so nothing is moved or stored.
+            if (cnvsCompHandles == null || doubleUpDown.Value == null)
             {
                 return;
             }
@@ -112,13 +106,8 @@ namespace MELVANOR
         {
             DoubleUpDown doubleUpDown = (DoubleUpDown)sender;
 
-            if (cnvsCompHandles == null)
-            {
-                return;
-            }
-
-            // A cleared box has no value, so nothing is moved or stored.
-            if (doubleUpDown.Value == null)
+            // A cleared box has no value, so nothing is moved.
+            if (cnvsCompHandles == null || doubleUpDown.Value == null)
             {
                 return;
             }
@@ -143,13 +132,8 @@ namespace MELVANOR
         {
             DoubleUpDown doubleUpDown = (DoubleUpDown)sender;
 
-            if (cnvsCompHandles == null)
-            {
-                return;
-            }
-
-            // A cleared box has no value, so nothing is moved or stored.
-            if (doubleUpDown.Value == null)
+            // A cleared box has no value, so nothing is moved.
+            if (cnvsCompHandles == null || doubleUpDown.Value == null)
             {
                 return;
             }
