@@ -404,7 +404,7 @@ namespace MELVANOR
                 usbPacket[18] = compressionType;     //Compression Type
                 // The value goes out most-significant byte first. Bytes 19–21 hold only three
                 // bytes of the int.
-                usbPacket[19] = (byte)(n2 >> DIGCF_DEVICEINTERFACE); //Compression Value 1
+                usbPacket[19] = (byte)(n2 >> 16); //Compression Value 1
                 usbPacket[20] = (byte)(n2 >> 8);     //Compression Value 2
                 usbPacket[21] = (byte)(n2);          //Compression Value 3
 
@@ -446,7 +446,7 @@ namespace MELVANOR
                 //Ratio set.
                 Int = Convert.ToInt32(Math.Pow(2, 23) * (1 - (1 / ratio)));
                 // Ratio 4 gives 2^23·0.75 = 6,291,456. Ratio 1 gives 0.
-                usbPacket[19] = (byte)(Int >> DIGCF_DEVICEINTERFACE);
+                usbPacket[19] = (byte)(Int >> 16);
                 usbPacket[20] = (byte)(Int >> 8);
                 usbPacket[21] = (byte)(Int);    //Compression Value 1
 
@@ -454,7 +454,7 @@ namespace MELVANOR
                 Int = Convert.ToInt32(Math.Pow(2, 23) * ((((threshold - 10 * Math.Log10(32)) / (10 * Math.Log10(2)) + 31) / 32)));
                 // Threshold uses the inverse of the dB formula in SetCompression. For example, -50
                 // dB gives about 2,461,600.
-                usbPacket[22] = (byte)(Int >> DIGCF_DEVICEINTERFACE);    //Compression Value 2
+                usbPacket[22] = (byte)(Int >> 16);    //Compression Value 2
                 usbPacket[23] = (byte)(Int >> 8);    //Compression Value 3
                 usbPacket[24] = (byte)(Int);    //Compression Value 4
 
@@ -628,7 +628,7 @@ namespace MELVANOR
             usbPacket[2] = 0x1E;                //SendChannelGain
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
-            usbPacket[18] = (byte)(Int >>DIGCF_DEVICEINTERFACE);
+            usbPacket[18] = (byte)(Int >> 16);
             usbPacket[19] = (byte)(Int >> 8);
             usbPacket[20] = (byte)(Int);
             

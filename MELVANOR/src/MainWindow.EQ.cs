@@ -556,7 +556,7 @@ namespace MELVANOR
             // UpdateEQGraph call removes them and puts the response and crossover curves in their
             // place. Until then they show a flat 0 dB line.
             Polyline axis = new Polyline();
-            System.Windows.Media.Brush axisBrush = new SolidColorBrush(Color.FromRgb(0, DIGCF_DEVICEINTERFACE, 255));
+            System.Windows.Media.Brush axisBrush = new SolidColorBrush(Color.FromRgb(0, 16, 255));
             axis.Opacity = 0.50;
             axis.Stroke = axisBrush;
             axis.StrokeThickness = 2;
@@ -574,7 +574,7 @@ namespace MELVANOR
 
 
             Polyline axisTop = new Polyline();
-            System.Windows.Media.Brush axisTopBrush = new SolidColorBrush(Color.FromRgb(0, DIGCF_DEVICEINTERFACE, 255));
+            System.Windows.Media.Brush axisTopBrush = new SolidColorBrush(Color.FromRgb(0, 16, 255));
             axisTop.Opacity = 1.0;
             axisTop.Stroke = axisTopBrush;
             axisTop.StrokeThickness = 3;
@@ -844,7 +844,7 @@ namespace MELVANOR
 
             // Plot points - data values in collection need to be scaled to the number of decades in the x axis
             Polyline targetCurvePolyline = new Polyline();
-            System.Windows.Media.Brush linearPolylineBrush = new SolidColorBrush(Color.FromRgb(0, DIGCF_DEVICEINTERFACE, 255));
+            System.Windows.Media.Brush linearPolylineBrush = new SolidColorBrush(Color.FromRgb(0, 16, 255));
             targetCurvePolyline.Opacity = 0.8;
             targetCurvePolyline.Stroke = linearPolylineBrush;
             targetCurvePolyline.Stroke.Opacity = 1;

@@ -743,7 +743,7 @@ namespace MELVANOR
         private void adjustCompressor()
         {
             PointCollection polygonPoints = new PointCollection();
-            Brush replaceableBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0,DIGCF_DEVICEINTERFACE,255));
+            Brush replaceableBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0,16,255));
             if (!initiatingGUI)
             {
                 cnvsCompressor.Children.RemoveAt(cnvsCompressor.Children.Count - 1);

@@ -479,8 +479,8 @@ namespace MELVANOR
                                 break;
                             default:           //Enabled, Setup Compression
                                 // Sign-extends bytes 23 to 25 into tempLocation when the
-                                // FILE_ATTRIBUTE_NORMAL bit of byte 23 is set.
-                                if (Convert.ToBoolean(receivedArray[23] & FILE_ATTRIBUTE_NORMAL))
+                                // sign bit (0x80) of byte 23 is set.
+                                if (Convert.ToBoolean(receivedArray[23] & 0x80))
                                 {
                                     tempLocation = 0xFF;
                                     tempLocation = tempLocation << 8;
@@ -519,10 +519,10 @@ namespace MELVANOR
                 case Commands.RetChannelGain:
                     if (receivedArray[18] == GetPollingChannel() && receivedArray[3] != sentArray[3] + 1)
                     {
-                        // Bytes 19 to 21 hold a 24-bit value. When the FILE_ATTRIBUTE_NORMAL bit
+                        // Bytes 19 to 21 hold a 24-bit value. When the sign bit (0x80)
                         // of the top byte is set, the upper byte of the int is filled with 0xFF so
                         // the result is negative. For example, FF FF FF gives -1.
-                        if (Convert.ToBoolean(receivedArray[19] & FILE_ATTRIBUTE_NORMAL))
+                        if (Convert.ToBoolean(receivedArray[19] & 0x80))
                         {
                             D2Value = 0xFF;
                             D2Value = (D2Value << 8);
@@ -548,8 +548,8 @@ namespace MELVANOR
                 case Commands.RetEq:
                     {
                         // Sign-extends bytes 20 to 22 the same way as the gain value, using the
-                        // FILE_ATTRIBUTE_NORMAL bit of byte 20.
-                        if (Convert.ToBoolean(receivedArray[20] & FILE_ATTRIBUTE_NORMAL))
+                        // sign bit (0x80) of byte 20.
+                        if (Convert.ToBoolean(receivedArray[20] & 0x80))
                         {
                             D2Value = 0xFF;
                             D2Value = (D2Value << 8);
@@ -569,7 +569,7 @@ namespace MELVANOR
                     slider = 20 * Math.Log10(slider * 4 + 1);
                     // The magnitude is taken before the log, so the sign is put back afterwards
                     // from the same bit.
-                    if (Convert.ToBoolean(receivedArray[20] & FILE_ATTRIBUTE_NORMAL))
+                    if (Convert.ToBoolean(receivedArray[20] & 0x80))
                     {
                         slider = slider * -1;
                     }

@@ -33,9 +33,9 @@ namespace MELVANOR
             // The member index last polled again after a timeout; each index gets one retry.
             int retriedIndex = -1;
 
-            // The loop ends when memberIndex reaches FILE_ATTRIBUTE_NORMAL, or earlier when a
+            // The loop ends when memberIndex reaches 128, or earlier when a
             // bootloader device matches or a read returns an error code.
-            while (memberIndex < FILE_ATTRIBUTE_NORMAL)
+            while (memberIndex < 128)
             {
                 //Reset the bootloader VID and PID for this newly opened device
                 bootloaderVID = 0x0000;
