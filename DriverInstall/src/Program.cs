@@ -32,14 +32,14 @@ namespace DriverInstall
         static void Main(string[] args)
         {
 	    System.Console.WriteLine("Please wait while the Bootloader driver is being installed.");
-	    int flags = 0;
+	    int requiredSize = 0;
 	    // Builds the path from the current process's Program Files folder; a 32-bit process on
 	    // 64-bit Windows gets the x86 folder here.
 	    string filepath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + "\\Syvevex Designs\\Melvanor\\Drivers\\Bootloader.inf";
 	    // RequiredSize receives the needed name length; with a null buffer of size zero no
 	    // destination name is returned. SP_COPY_NEWER lets Windows keep an already-staged newer
 	    // package.
-	    bool res = SetupCopyOEMInf(filepath, "", OemSourceMediaType.SPOST_NONE, OemCopyStyle.SP_COPY_NEWER, null, 0, ref flags, null);
+	    bool res = SetupCopyOEMInf(filepath, "", OemSourceMediaType.SPOST_NONE, OemCopyStyle.SP_COPY_NEWER, null, 0, ref requiredSize, null);
 	    if (!res)
 	    {
                	// Read the error immediately after the call, before other API calls can overwrite

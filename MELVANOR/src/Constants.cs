@@ -47,10 +47,10 @@ namespace MELVANOR
         public const byte Basic = 0x00;
         public const byte Advanced = 0x01;
 
-        public const double DefaultHndle0X = 150.0;
-        public const double DefaultHndle0Y = 300.0;
-        public const double DefaultHndle1X = 449.0;
-        public const double DefaultHndle1Y = 1.0;
+        public const double DefaultHandle0X = 150.0;
+        public const double DefaultHandle0Y = 300.0;
+        public const double DefaultHandle1X = 449.0;
+        public const double DefaultHandle1Y = 1.0;
     }
 
     static class CompressionType

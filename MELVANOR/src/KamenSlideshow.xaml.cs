@@ -183,13 +183,13 @@ namespace MELVANOR
             string toFind = MyAssembly.GetName().Name + ".g.resources";
             System.IO.Stream MyFileStream = MyAssembly.GetManifestResourceStream(toFind);
             // Disposing the reader closes the resource stream too.
-            using (System.Resources.ResourceReader MyResourceStream = new ResourceReader(MyFileStream))
+            using (System.Resources.ResourceReader resourceReader = new ResourceReader(MyFileStream))
             {
-                var mythemes = from p in MyResourceStream.OfType<DictionaryEntry>()
-                               let theme = (string)p.Key
-                               where theme.StartsWith(folder)
-                               select theme.Substring(folder.Length);
-                return mythemes.ToArray();
+                var resourceNames = from p in resourceReader.OfType<DictionaryEntry>()
+                                    let key = (string)p.Key
+                                    where key.StartsWith(folder)
+                                    select key.Substring(folder.Length);
+                return resourceNames.ToArray();
             }
         }
 

@@ -24,7 +24,7 @@ namespace MELVANOR
 		/// compression, as set by the settings checkboxes. When a link turns on, the device is sent
 		/// the source channel's values and the copy is made in memory.
 		/// </summary>
-		private void AmpList8_checkClicked(object sender, RoutedEventArgs e)
+		private void ApplyLinkSettings(object sender, RoutedEventArgs e)
 		{
 			// These flags are shared by both amp blocks. The amp2 block overwrites them only from
 			// its own checkboxes.
@@ -445,6 +445,6 @@ namespace MELVANOR
 			// Dispatcher.Run starts a message loop on this thread and does not return until its
 			// dispatcher shuts down.
 			System.Windows.Threading.Dispatcher.Run();
-		}//end AmpList8_checkClicked
+		}//end ApplyLinkSettings
 	}
 }

@@ -246,29 +246,29 @@ namespace MELVANOR
 
             // a²/(2^24·(a−2^23)) equals cos(1/(3t))−1, so the acos recovers 1/(3t) and this line
             // yields t.
-            double ceiled = Math.Round(1 / Math.Acos(ratio2 + 1) / 3);
+            double milliseconds = Math.Round(1 / Math.Acos(ratio2 + 1) / 3);
 
             switch (channel)
             {
                 case 0:
-                    channel1.SetByName(compressionName, ceiled);
+                    channel1.SetByName(compressionName, milliseconds);
                     break;
                 case 1:
-                    channel2.SetByName(compressionName, ceiled);
+                    channel2.SetByName(compressionName, milliseconds);
                     break;
                 case 2:
-                    channel3.SetByName(compressionName, ceiled);
+                    channel3.SetByName(compressionName, milliseconds);
                     break;
                 case 3:
-                    channel4.SetByName(compressionName, ceiled);
+                    channel4.SetByName(compressionName, milliseconds);
                     break;
                 case 4:
-                    channel5.SetByName(compressionName, ceiled);
+                    channel5.SetByName(compressionName, milliseconds);
                     break;
             }
 
             WriteOutputString(string.Format("Process Channel {0} Compression {1} Value: {2}",
-                (channel + 1), (compressionType == 0 ? "Attack" : "Release"), ceiled));
+                (channel + 1), (compressionType == 0 ? "Attack" : "Release"), milliseconds));
 
             // Polling chain: each type is requested for every channel in turn. After the last
             // channel it moves from attack (0) to release (1) to ratio/threshold (2).
@@ -432,7 +432,7 @@ namespace MELVANOR
             WriteOutputString(string.Format("Sending Channel {0} Compression Ratio: 1:{1} Threshold: {2} dB.",
                 (channel + 1), ratio, threshold));
 
-            int Int;
+            int rawValue;
 
             try
             {
@@ -444,19 +444,19 @@ namespace MELVANOR
                 usbPacket[18] = compressionType;    //Compression Type
 
                 //Ratio set.
-                Int = Convert.ToInt32(Math.Pow(2, 23) * (1 - (1 / ratio)));
+                rawValue = Convert.ToInt32(Math.Pow(2, 23) * (1 - (1 / ratio)));
                 // Ratio 4 gives 2^23·0.75 = 6,291,456. Ratio 1 gives 0.
-                usbPacket[19] = (byte)(Int >> 16);
-                usbPacket[20] = (byte)(Int >> 8);
-                usbPacket[21] = (byte)(Int);    //Compression Value 1
+                usbPacket[19] = (byte)(rawValue >> 16);
+                usbPacket[20] = (byte)(rawValue >> 8);
+                usbPacket[21] = (byte)(rawValue);    //Compression Value 1
 
                 //Threshold set.
-                Int = Convert.ToInt32(Math.Pow(2, 23) * ((((threshold - 10 * Math.Log10(32)) / (10 * Math.Log10(2)) + 31) / 32)));
+                rawValue = Convert.ToInt32(Math.Pow(2, 23) * ((((threshold - 10 * Math.Log10(32)) / (10 * Math.Log10(2)) + 31) / 32)));
                 // Threshold uses the inverse of the dB formula in SetCompression. For example, -50
                 // dB gives about 2,461,600.
-                usbPacket[22] = (byte)(Int >> 16);    //Compression Value 2
-                usbPacket[23] = (byte)(Int >> 8);    //Compression Value 3
-                usbPacket[24] = (byte)(Int);    //Compression Value 4
+                usbPacket[22] = (byte)(rawValue >> 16);    //Compression Value 2
+                usbPacket[23] = (byte)(rawValue >> 8);    //Compression Value 3
+                usbPacket[24] = (byte)(rawValue);    //Compression Value 4
 
                 do
                 {
@@ -564,35 +564,35 @@ namespace MELVANOR
         public void SetChannelGain(byte channel, int gainLevel)
         {
             string sender_name = sliderchannelLevel.Uid;
-            double ratio2;
+            double gainDb;
 
             // Inverse of raw = -2^23·10^((g−11)/20)/16. -524,288 (that is, -2^23/16) reads back as
             // 11 dB. Positive raw values give the log of a negative number; zero gives negative
             // infinity.
-            ratio2 = 20 * Math.Log10((double)(gainLevel / Math.Pow(-2, 23)) * 16) + 11;
+            gainDb = 20 * Math.Log10((double)(gainLevel / Math.Pow(-2, 23)) * 16) + 11;
             // Only NaN is mapped to 0 dB; a raw value of 0 still stores negative infinity.
-            if (double.IsNaN(ratio2)) { ratio2 = 0.0; }
+            if (double.IsNaN(gainDb)) { gainDb = 0.0; }
 
             switch(channel)
             {
                 case 0:
-                    channel1.SetByName(sender_name, Math.Round(ratio2,1));
+                    channel1.SetByName(sender_name, Math.Round(gainDb,1));
                     break;
                 case 1:
-                    channel2.SetByName(sender_name, Math.Round(ratio2,1));
+                    channel2.SetByName(sender_name, Math.Round(gainDb,1));
                     break;
                 case 2:
-                    channel3.SetByName(sender_name, Math.Round(ratio2,1));
+                    channel3.SetByName(sender_name, Math.Round(gainDb,1));
                     break;
                 case 3:
-                    channel4.SetByName(sender_name, Math.Round(ratio2,1));
+                    channel4.SetByName(sender_name, Math.Round(gainDb,1));
                     break;
                 case 4:
-                    channel5.SetByName(sender_name, Math.Round(ratio2, 1));
+                    channel5.SetByName(sender_name, Math.Round(gainDb, 1));
                     break;
             }
 
-            WriteOutputString(string.Format("Process Gain Channel {0} Value: {1}", (channel + 1), Math.Round(ratio2,1)));
+            WriteOutputString(string.Format("Process Gain Channel {0} Value: {1}", (channel + 1), Math.Round(gainDb,1)));
 
             if (CheckMaxPollingChannel())
             {
@@ -621,16 +621,16 @@ namespace MELVANOR
             
             // The sign is negative because of Math.Pow(-2, 23). For example, 11 dB encodes to
             // -524,288, and about 35.1 dB reaches -2^23.
-            int Int = Convert.ToInt32(Math.Pow(-2, 23) * (Math.Pow(10, ((gainValue - 11) / 20)) / 16));
+            int rawValue = Convert.ToInt32(Math.Pow(-2, 23) * (Math.Pow(10, ((gainValue - 11) / 20)) / 16));
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
             usbPacket[2] = 0x1E;                //SendChannelGain
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
-            usbPacket[18] = (byte)(Int >> 16);
-            usbPacket[19] = (byte)(Int >> 8);
-            usbPacket[20] = (byte)(Int);
+            usbPacket[18] = (byte)(rawValue >> 16);
+            usbPacket[19] = (byte)(rawValue >> 8);
+            usbPacket[20] = (byte)(rawValue);
             
             // Waits for an acknowledgement only while a file is being loaded. Live slider sends go
             // out once.

@@ -31,7 +31,7 @@ namespace MELVANOR
             try
             {
                 int s;
-                string s2;
+                string previousSlope;
                 string name;
                 RadioButton r = (RadioButton)sender;
 
@@ -61,7 +61,7 @@ namespace MELVANOR
                             // The current slope text is read before the list is swapped, because
                             // replacing ItemsSource drops the selection. It is used to keep a 24
                             // or 12 dB choice across the curve change.
-                            s2 = cmboHighPassSlope.SelectedItem.ToString();
+                            previousSlope = cmboHighPassSlope.SelectedItem.ToString();
                             // ItemsSource must be null before Items.Clear, which throws while a
                             // source is bound.
                             cmboHighPassSlope.ItemsSource = null;
@@ -69,14 +69,14 @@ namespace MELVANOR
                             cmboHighPassSlope.ItemsSource = ButterworthValues;
                             if (!loadingChannel)
                             {
-                                if (s2.Contains("24"))
+                                if (previousSlope.Contains("24"))
                                 {
                                     // Butterworth list positions step by 6 dB: index 4 is 24 and
                                     // index 2 is 12. With a high-pass default of 2000 Hz the
                                     // fallback is 12 dB instead of index 0.
                                     cmboHighPassSlope.SelectedIndex = 4;
                                 }
-                                else if (highPassFreq.DefaultValue == 2000 || s2.Contains("12"))
+                                else if (highPassFreq.DefaultValue == 2000 || previousSlope.Contains("12"))
                                 {
                                     cmboHighPassSlope.SelectedIndex = 2;
                                 }
@@ -89,7 +89,7 @@ namespace MELVANOR
 
                         else
                         {
-                            s2 = cmboLowPassSlope.SelectedItem.ToString();
+                            previousSlope = cmboLowPassSlope.SelectedItem.ToString();
                             cmboLowPassSlope.ItemsSource = null;
                             cmboLowPassSlope.Items.Clear();
                             if (activeChannel == 4)
@@ -97,13 +97,13 @@ namespace MELVANOR
                                 cmboLowPassSlope.ItemsSource = ButterworthValuesCh5;
                                 if (!loadingChannel)
                                 {
-                                    if (s2.Contains("24"))
+                                    if (previousSlope.Contains("24"))
                                     {
                                         // The channel index 4 list is shifted by one, so 24 dB is
                                         // at index 3 and 12 dB at index 1.
                                         cmboLowPassSlope.SelectedIndex = 3;
                                     }
-                                    else if (s2.Contains("12"))
+                                    else if (previousSlope.Contains("12"))
                                     {
                                         cmboLowPassSlope.SelectedIndex = 1;
                                     }
@@ -118,11 +118,11 @@ namespace MELVANOR
                                 cmboLowPassSlope.ItemsSource = ButterworthValues;
                                 if (!loadingChannel)
                                 {
-                                    if (s2.Contains("24"))
+                                    if (previousSlope.Contains("24"))
                                     {
                                         cmboLowPassSlope.SelectedIndex = 4;
                                     }
-                                    else if (s2.Contains("12"))
+                                    else if (previousSlope.Contains("12"))
                                     {
                                         cmboLowPassSlope.SelectedIndex = 2;
                                     }
@@ -146,19 +146,19 @@ namespace MELVANOR
 
                         if (name.Contains("high"))
                         {
-                            s2 = cmboHighPassSlope.SelectedItem.ToString();
+                            previousSlope = cmboHighPassSlope.SelectedItem.ToString();
                             cmboHighPassSlope.ItemsSource = null;
                             cmboHighPassSlope.Items.Clear();
                             cmboHighPassSlope.ItemsSource = LinkwitzValues;
                             if (!loadingChannel)
                             {
-                                if (s2.Contains("24"))
+                                if (previousSlope.Contains("24"))
                                 {
                                     // Linkwitz-Riley positions step by 12 dB: index 2 is 24 and
                                     // index 1 is 12.
                                     cmboHighPassSlope.SelectedIndex = 2;
                                 }
-                                else if (highPassFreq.DefaultValue == 2000 || s2.Contains("12"))
+                                else if (highPassFreq.DefaultValue == 2000 || previousSlope.Contains("12"))
                                 {
                                     cmboHighPassSlope.SelectedIndex = 1;
                                 }
@@ -171,13 +171,13 @@ namespace MELVANOR
                         }
                         else
                         {
-                            s2 = cmboLowPassSlope.SelectedItem.ToString();
+                            previousSlope = cmboLowPassSlope.SelectedItem.ToString();
                             cmboLowPassSlope.ItemsSource = null;
                             cmboLowPassSlope.Items.Clear();
                             if (activeChannel == 4)
                             {
                                 cmboLowPassSlope.ItemsSource = LinkwitzValuesCh5;
-                                if (s2.Contains("24"))
+                                if (previousSlope.Contains("24"))
                                 {
                                     cmboLowPassSlope.SelectedIndex = 1;
                                 }
@@ -192,11 +192,11 @@ namespace MELVANOR
                                 
                                 if (!loadingChannel)
                                 {
-                                    if (s2.Contains("24"))
+                                    if (previousSlope.Contains("24"))
                                     {
                                         cmboLowPassSlope.SelectedIndex = 2;
                                     }
-                                    else if (s2.Contains("12"))
+                                    else if (previousSlope.Contains("12"))
                                     {
                                         cmboLowPassSlope.SelectedIndex = 1;
                                     }
@@ -728,7 +728,7 @@ namespace MELVANOR
             // The frequency is sent as a 24-bit word equal to frequency × 2^23 / 24000. For 1000
             // Hz that is 8388608 / 24 = 349525.33, rounded to 349525, and 20000 Hz gives 6990507.
             // Values above about 48000 Hz no longer fit in the three bytes written below.
-            int freq2 = Convert.ToInt32(Math.Pow(2, 23) * Math.Pow(10, -3) * (frequency / 24.0));
+            int frequencyWord = Convert.ToInt32(Math.Pow(2, 23) * Math.Pow(10, -3) * (frequency / 24.0));
             
             //Base
             b[0] = 0xFF;
@@ -748,7 +748,7 @@ namespace MELVANOR
             b[19] = 0;
 
             //Put in the new values
-            b[20] = (byte)(freq2 >> 16); b[21] = (byte)(freq2 >> 8); b[22] = (byte)(freq2);
+            b[20] = (byte)(frequencyWord >> 16); b[21] = (byte)(frequencyWord >> 8); b[22] = (byte)(frequencyWord);
 
             // Resends the identical frame until WaitForAckFailed returns false, which it does
             // once the frame is acknowledged or has timed out ackRetries times in a row.

@@ -29,16 +29,16 @@ namespace MELVANOR
     {
         public void SetXover(byte channel, byte xoverType, byte curveType, int slope)
         {
-            String direction;
+            String setting;
 
             switch (xoverType)
             {
                 case 1:
-                    direction = "highPassCurveType";
+                    setting = "highPassCurveType";
                     WriteOutputString(String.Format("Process High Pass Crossover Channel {0}:", (channel + 1)));
                     break;
                 default:
-                    direction = "lowPassCurveType";
+                    setting = "lowPassCurveType";
                     WriteOutputString(String.Format("Process Low Pass Crossover Channel {0}:", (channel + 1)));
                     break;
             }
@@ -47,29 +47,29 @@ namespace MELVANOR
             switch (channel)
             {
                 case 0:
-                    channel1.SetByName(direction, Convert.ToDouble(curveType));
+                    channel1.SetByName(setting, Convert.ToDouble(curveType));
                     break;
                 case 1:
-                    channel2.SetByName(direction, Convert.ToDouble(curveType));
+                    channel2.SetByName(setting, Convert.ToDouble(curveType));
                     break;
                 case 2:
-                    channel3.SetByName(direction, Convert.ToDouble(curveType));
+                    channel3.SetByName(setting, Convert.ToDouble(curveType));
                     break;
                 case 3:
-                    channel4.SetByName(direction, Convert.ToDouble(curveType));
+                    channel4.SetByName(setting, Convert.ToDouble(curveType));
                     break;
                 case 4:
-                    channel5.SetByName(direction, Convert.ToDouble(curveType));
+                    channel5.SetByName(setting, Convert.ToDouble(curveType));
                     break;
             }
 
             switch (xoverType)
             {
                 case 1:
-                    direction = "highPassSlopeIndex";
+                    setting = "highPassSlopeIndex";
                     break;
                 default:
-                    direction = "lowPassSlopeIndex";
+                    setting = "lowPassSlopeIndex";
                     break;
             }
 
@@ -82,21 +82,21 @@ namespace MELVANOR
                     // slope / 12 for Linkwitz, using integer division before conversion. For
                     // example, 24 dB/oct gives 4 or 2, and 18 dB/oct Linkwitz gives 1. Channels
                     // outside 0 to 4 are not stored.
-                    channel1.SetByName(direction, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
+                    channel1.SetByName(setting, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
                     break;
                 case 1:
-                    channel2.SetByName(direction, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
+                    channel2.SetByName(setting, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
                     break;
                 case 2:
-                    channel3.SetByName(direction, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
+                    channel3.SetByName(setting, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
                     break;
                 case 3:
-                    channel4.SetByName(direction, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
+                    channel4.SetByName(setting, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
                     break;
                 case 4:
                     // On channel 5 the low-pass slope index is one lower than on the other
                     // channels. For example, 24 dB/oct Butterworth stores 3 here and 4 elsewhere.
-                    if (direction == "lowPassSlopeIndex")
+                    if (setting == "lowPassSlopeIndex")
                     {
                         // A slope below 6 is raised to 6, so a Butterworth low pass on channel 5
                         // stores index 0 instead of a negative one.
@@ -104,11 +104,11 @@ namespace MELVANOR
                         {
                             slope = 6;
                         }
-                        channel5.SetByName(direction, slopeIndex = ((curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)) - 1));
+                        channel5.SetByName(setting, slopeIndex = ((curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)) - 1));
                     }
                     else
                     {
-                        channel5.SetByName(direction, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
+                        channel5.SetByName(setting, slopeIndex = (curveType == 0 ? Convert.ToDouble(slope / 6) : Convert.ToDouble(slope / 12)));
                     }
                     break;
             }
@@ -136,30 +136,30 @@ namespace MELVANOR
 
         private void HandleMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            Slider thisBox = (Slider)sender;
+            Slider slider = (Slider)sender;
             changesMade = true;
 
-            thisBox.Focus();
+            slider.Focus();
 
             // Any delta above 1 steps up one tick, and anything else, including 0, steps down one.
             if (e.Delta > 1)
             {
-                thisBox.Value = thisBox.Value + thisBox.TickFrequency;
+                slider.Value = slider.Value + slider.TickFrequency;
             }
             else
             {
-                thisBox.Value = thisBox.Value - thisBox.TickFrequency;
+                slider.Value = slider.Value - slider.TickFrequency;
             }
 
             // The result is clamped to the slider range. changesMade is set even when the value
             // ends up unchanged.
-            if (thisBox.Value > thisBox.Maximum)
+            if (slider.Value > slider.Maximum)
             {
-                thisBox.Value = thisBox.Maximum;
+                slider.Value = slider.Maximum;
             }
-            else if (thisBox.Value < thisBox.Minimum)
+            else if (slider.Value < slider.Minimum)
             {
-                thisBox.Value = thisBox.Minimum;
+                slider.Value = slider.Minimum;
             }
         }
 
@@ -174,19 +174,19 @@ namespace MELVANOR
                 return;
             }
 
-            Slider thisBox = (Slider)sender;
+            Slider slider = (Slider)sender;
 
             // A change of another slider that the timer has not sent yet is sent now, before this
             // slider takes its place.
-            if (eqTimer.Enabled && activeSlider != Convert.ToByte(thisBox.TabIndex))
+            if (eqTimer.Enabled && activeSlider != Convert.ToByte(slider.TabIndex))
             {
                 EQTimer_Elapsed(eqTimer, null);
             }
 
-            activeSlider = Convert.ToByte(thisBox.TabIndex);
-            activeSliderValue = thisBox.Value;
+            activeSlider = Convert.ToByte(slider.TabIndex);
+            activeSliderValue = slider.Value;
 
-            string sliderName = "slider" + thisBox.TabIndex;
+            string sliderName = "slider" + slider.TabIndex;
 
             if (loadingChannel == false)
             {
@@ -200,7 +200,7 @@ namespace MELVANOR
                 switch (activeChannel)
                 {
                     case 0:
-                        channel1.SetByName(sliderName, thisBox.Value);
+                        channel1.SetByName(sliderName, slider.Value);
                         // Bridged or linked pairs (1 with 2, 3 with 4) are mirrored so both
                         // channels of the pair hold the same values. Channel 5 has no partner.
                         if (amp1.Bridged || CheckAmp1Linking(2))
@@ -209,28 +209,28 @@ namespace MELVANOR
                         }
                         break;
                     case 1:
-                        channel2.SetByName(sliderName, thisBox.Value);
+                        channel2.SetByName(sliderName, slider.Value);
                         if (amp1.Bridged || CheckAmp1Linking(2))
                         {
                             channel2.CopyTo(channel1, 2);
                         }
                         break;
                     case 2:
-                        channel3.SetByName(sliderName, thisBox.Value);
+                        channel3.SetByName(sliderName, slider.Value);
                         if (amp2.Bridged || CheckAmp2Linking(2))
                         {
                             channel3.CopyTo(channel4, 2);
                         }
                         break;
                     case 3:
-                        channel4.SetByName(sliderName, thisBox.Value);
+                        channel4.SetByName(sliderName, slider.Value);
                         if (amp2.Bridged || CheckAmp2Linking(2))
                         {
                             channel4.CopyTo(channel3, 2);
                         }
                         break;
                     case 4:
-                        channel5.SetByName(sliderName, thisBox.Value);
+                        channel5.SetByName(sliderName, slider.Value);
                         break;
                 }
             }
@@ -241,7 +241,7 @@ namespace MELVANOR
             if (loadingChannel == false)
             {
                 // Update EQ Labels
-                lblSliderValue.Content = thisBox.ToolTip + " Level: " + thisBox.Value.ToString() + " dB.";
+                lblSliderValue.Content = slider.ToolTip + " Level: " + slider.Value.ToString() + " dB.";
                 FadeOutTransition();
             }
         }
@@ -421,7 +421,7 @@ namespace MELVANOR
 
             // The chart spans 40 dB, from +20 to -20 dB. The value is negative because canvas y
             // grows downward. For example, a height of 200 gives -5 px per dB.
-            pixeslPerdB = -1 * (cnvsGridLines.Height / 40);   // y axis resolution            
+            pixelsPerdB = -1 * (cnvsGridLines.Height / 40);   // y axis resolution            
 
             // Draw in vertical lines of frequency graph
             for (int freq = 20; freq < 20000; freq += 10)
@@ -608,11 +608,11 @@ namespace MELVANOR
             PointCollection lowPass = new PointCollection();
 
             // Loop through sliders first - combine all frequencies into one PointCollection
-            foreach (Slider sliderValue in grdEqSliders.Children)
+            foreach (Slider slider in grdEqSliders.Children)
             {
                 // Set working variables to populate frequency and GAIN values from current sliders
-                double fc = frequencyValues[sliderValue.TabIndex];
-                String sliderName = "slider" + sliderValue.TabIndex;
+                double fc = frequencyValues[slider.TabIndex];
+                String sliderName = "slider" + slider.TabIndex;
                 inPoints.Clear();
                 // The curve is bracketed by 0 dB points at 20 Hz and 20 kHz, so the filled
                 // polyline closes along the 0 dB line.
@@ -625,7 +625,7 @@ namespace MELVANOR
                     double G = 0.0;
 
                     // Calculate gain for the given frequency of current slider
-                    G = FreqRes(p, fc, 4.318, sliderValue.Value);
+                    G = FreqRes(p, fc, 4.318, slider.Value);
                     // Every band uses the fixed Q of 4.318.
                     Point pt = new Point(p, G);
                     inPoints.Add(pt);
@@ -785,18 +785,18 @@ namespace MELVANOR
                 // Perform sanity check here for plot point values
                 if (plotPoints.ElementAt(i).Y > 20)
                 {
-                    // dB is mapped to canvas y as dB * pixeslPerdB + 103 and clamped to ±20 dB.
-                    // For example, with pixeslPerdB = -5, +6 dB lands at y 73 and -30 dB lands at
+                    // dB is mapped to canvas y as dB * pixelsPerdB + 103 and clamped to ±20 dB.
+                    // For example, with pixelsPerdB = -5, +6 dB lands at y 73 and -30 dB lands at
                     // the -20 dB position, y 203.
-                    yValue = (20 * pixeslPerdB) + 103;
+                    yValue = (20 * pixelsPerdB) + 103;
                 }
                 else if (plotPoints.ElementAt(i).Y < -20)
                 {
-                    yValue = (-20 * pixeslPerdB) + 103;
+                    yValue = (-20 * pixelsPerdB) + 103;
                 }
                 else
                 {
-                    yValue = (plotPoints.ElementAt(i).Y * pixeslPerdB) + 103;
+                    yValue = (plotPoints.ElementAt(i).Y * pixelsPerdB) + 103;
                 }
 
                 // 20 Hz maps to x 0 and 20 kHz maps to 3 * decade2px, which is the full canvas
@@ -817,15 +817,15 @@ namespace MELVANOR
 
                 if (lowPass.ElementAt(i).Y > 20)
                 {
-                    yValue = (20 * pixeslPerdB) + 103;
+                    yValue = (20 * pixelsPerdB) + 103;
                 }
                 else if (lowPass.ElementAt(i).Y < -20)
                 {
-                    yValue = (-20 * pixeslPerdB) + 103;
+                    yValue = (-20 * pixelsPerdB) + 103;
                 }
                 else
                 {
-                    yValue = (lowPass.ElementAt(i).Y * pixeslPerdB) + 103;
+                    yValue = (lowPass.ElementAt(i).Y * pixelsPerdB) + 103;
                 }
 
                 xValue = Math.Log10(lowPass.ElementAt(i).X / 20.0) * decade2px;

@@ -467,9 +467,9 @@ namespace MELVANOR
 #if DEBUG
             Debug.WriteLine(output);
 #endif
-            if(readOutput.BaseStream != null)
+            if(logWriter.BaseStream != null)
             {
-                readOutput.WriteLine(output);
+                logWriter.WriteLine(output);
             }
         }
 
@@ -478,17 +478,17 @@ namespace MELVANOR
 #if DEBUG
             Debug.WriteLine("");
 #endif
-            if(readOutput.BaseStream != null)
+            if(logWriter.BaseStream != null)
             {
-                readOutput.WriteLine();
+                logWriter.WriteLine();
             }
         }
 
         public void CloseLogFile()
         {
-            if(readOutput.BaseStream != null)
+            if(logWriter.BaseStream != null)
             {
-                readOutput.Close();
+                logWriter.Close();
             }
         }
 
@@ -815,7 +815,7 @@ namespace MELVANOR
                         }
                     }
                     // The links, the name and the release of the GUI follow on this thread.
-                    AmpList8_checkClicked(null, null);
+                    ApplyLinkSettings(null, null);
                 });
                 viewerThread.SetApartmentState(ApartmentState.STA);
                 viewerThread.Start();

@@ -40,7 +40,7 @@ namespace MELVANOR
             Slider currentSlider = (Slider)sender;
             string uid = currentSlider.Uid;
             Label currentLabel = new Label();
-            bool diamondEQ = false;
+            bool eqLabelFound = false;
 
             //when moving slider, complete animation of freq label.
             foreach (Label child in grdEqBackground.Children.OfType<Label>())
@@ -48,11 +48,11 @@ namespace MELVANOR
                 if (Convert.ToByte(child.Tag) == currentSlider.TabIndex)
                 {
                     currentLabel = child;
-                    diamondEQ = true;
+                    eqLabelFound = true;
                     break;
                 }
             }
-            if (!diamondEQ)
+            if (!eqLabelFound)
             {
                 foreach (Label child in grdLevel.Children.OfType<Label>())
                 {
@@ -183,14 +183,14 @@ namespace MELVANOR
         {
             try
             {
-                StreamWriter rx = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\SystemError.txt");
-                rx.WriteLine(Environment.OSVersion + " 64 bit system (true/false):" + Environment.Is64BitOperatingSystem);
-                rx.WriteLine("MelvaNor version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
-                rx.WriteLine("Please email a copy of this file to support@vendor.example.");
-                rx.WriteLine("\n\nBegin Stack Trace:\n");
-                rx.WriteLine(e.Message);
-                rx.Write(e.StackTrace);
-                rx.Close();
+                StreamWriter writer = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\SystemError.txt");
+                writer.WriteLine(Environment.OSVersion + " 64 bit system (true/false):" + Environment.Is64BitOperatingSystem);
+                writer.WriteLine("MelvaNor version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
+                writer.WriteLine("Please email a copy of this file to support@vendor.example.");
+                writer.WriteLine("\n\nBegin Stack Trace:\n");
+                writer.WriteLine(e.Message);
+                writer.Write(e.StackTrace);
+                writer.Close();
 
                 if (! MessageBoxWrapper.IsOpen)
                 {
@@ -280,13 +280,13 @@ namespace MELVANOR
 
                 completeDownload.DoWork += delegate
                 {
-                    using (StreamReader sw = File.OpenText(openText))
+                    using (StreamReader reader = File.OpenText(openText))
                     {
                         string tempStr = string.Empty;
-                        while (sw.Peek() > 0)
+                        while (reader.Peek() > 0)
                         {
                             characterRead = new Char[100];
-                            sw.ReadBlock(characterRead, 0, 100);
+                            reader.ReadBlock(characterRead, 0, 100);
                             tempStr = new string(characterRead);
                             string[] thisPacket = System.Text.RegularExpressions.Regex.Split(tempStr, "<cr>");
                             for (int i = 0; i < thisPacket.Length - 1; i++)
@@ -633,8 +633,8 @@ namespace MELVANOR
         
                 if (System.Convert.ToBoolean(theInput.ShowDialog()))
                 {
-                    string[] test = openFileDlg.SafeFileName.Split('.');
-                    EncryptFile(openFileDlg.FileName, Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\" + test[0] + " v" + theInput.GetUserInput() + ".IQA");
+                    string[] nameParts = openFileDlg.SafeFileName.Split('.');
+                    EncryptFile(openFileDlg.FileName, Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\" + nameParts[0] + " v" + theInput.GetUserInput() + ".IQA");
                 }
             }
         }
@@ -684,14 +684,14 @@ namespace MELVANOR
         private void drawCompressorLines()
         {
 
-            Label weirdTop9Label = new Label();
-            weirdTop9Label.FontSize = 9;
-            weirdTop9Label.FontFamily = new FontFamily("Verdana");
-            weirdTop9Label.Foreground = Brushes.White;
-            weirdTop9Label.Content = "+10dB";
-            Canvas.SetTop(weirdTop9Label, -11);
-            Canvas.SetLeft(weirdTop9Label, -37);
-            cnvsCompressor.Children.Add(weirdTop9Label);
+            Label topLabel = new Label();
+            topLabel.FontSize = 9;
+            topLabel.FontFamily = new FontFamily("Verdana");
+            topLabel.Foreground = Brushes.White;
+            topLabel.Content = "+10dB";
+            Canvas.SetTop(topLabel, -11);
+            Canvas.SetLeft(topLabel, -37);
+            cnvsCompressor.Children.Add(topLabel);
 
             for (int i = 50; i < 450; i += 50)
             {
@@ -822,40 +822,40 @@ namespace MELVANOR
 
             doubleThreshold.Value = (Canvas.GetTop(hndlComp0) / (-5) + 10);
             adjustCompressor();
-            string currentValue = txtRatio.Name;
+            string settingName = txtRatio.Name;
                                     
             switch (activeChannel)
             {
                 case 0:
-                    channel1.SetByName(currentValue, ratio);
+                    channel1.SetByName(settingName, ratio);
                     if (amp1.Bridged || CheckAmp1Linking(4))
                     {
-                        channel2.SetByName(currentValue, ratio);
+                        channel2.SetByName(settingName, ratio);
                     }
                     break;
                 case 1:
-                    channel2.SetByName(currentValue, ratio);
+                    channel2.SetByName(settingName, ratio);
                     if (amp1.Bridged || CheckAmp1Linking(4))
                     {
-                        channel1.SetByName(currentValue, ratio);
+                        channel1.SetByName(settingName, ratio);
                     }
                     break;
                 case 2:
-                    channel3.SetByName(currentValue, ratio);
+                    channel3.SetByName(settingName, ratio);
                     if (amp2.Bridged || CheckAmp2Linking(4))
                     {
-                        channel4.SetByName(currentValue, ratio);
+                        channel4.SetByName(settingName, ratio);
                     }
                     break;
                 case 3:
-                    channel4.SetByName(currentValue, ratio);
+                    channel4.SetByName(settingName, ratio);
                     if (amp2.Bridged || CheckAmp2Linking(4))
                     {
-                        channel3.SetByName(currentValue, ratio);
+                        channel3.SetByName(settingName, ratio);
                     }
                     break;
                 case 4:
-                    channel5.SetByName(currentValue, ratio);
+                    channel5.SetByName(settingName, ratio);
                     break;
             }
         }

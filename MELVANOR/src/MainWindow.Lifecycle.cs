@@ -295,11 +295,11 @@ namespace MELVANOR
                 channel3.SetByName("EQBypass", Convert.ToDouble(false));
                 channel4.SetByName("EQBypass", Convert.ToDouble(false));
                 channel5.SetByName("EQBypass", Convert.ToDouble(false));
-                for (byte E = 0; E < 6; E++)//Reset the EQ slider values for each channel - Only go to 5 (Ch5 LP) since the Ch5 LP uses settings from the ch4 LP
+                for (byte section = 0; section < 6; section++)//Reset the EQ slider values for each channel - Only go to 5 (Ch5 LP) since the Ch5 LP uses settings from the ch4 LP
                 {
                     // The delay block is not copied from the simulation; its delay is set to zero
                     // on every channel instead.
-                    if (E == (byte)GenericEnums.DelayBlock)
+                    if (section == (byte)GenericEnums.DelayBlock)
                     {
                         channel1.SetByName(delayCh1Val.Name, 0);
                         channel2.SetByName(delayCh2Val.Name, 0);
@@ -309,11 +309,11 @@ namespace MELVANOR
                     }
                     else
                     {
-                        this.simulation.CopyTo(channel1, E);
-                        this.simulation.CopyTo(channel2, E);
-                        this.simulation.CopyTo(channel3, E);
-                        this.simulation.CopyTo(channel4, E);
-                        this.simulation.CopyTo(channel5, E);
+                        this.simulation.CopyTo(channel1, section);
+                        this.simulation.CopyTo(channel2, section);
+                        this.simulation.CopyTo(channel3, section);
+                        this.simulation.CopyTo(channel4, section);
+                        this.simulation.CopyTo(channel5, section);
                     }
                 }
 

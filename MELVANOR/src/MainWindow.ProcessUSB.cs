@@ -59,7 +59,7 @@ namespace MELVANOR
                 return;
             }
             decimal number;
-            int tempLocation;
+            int threshold;
             byte channel;
             int D2Value;
             double slider;
@@ -478,23 +478,23 @@ namespace MELVANOR
                                 SetCompression(receivedArray[18], receivedArray[19], D2Value);
                                 break;
                             default:           //Enabled, Setup Compression
-                                // Sign-extends bytes 23 to 25 into tempLocation when the
+                                // Sign-extends bytes 23 to 25 into threshold when the
                                 // sign bit (0x80) of byte 23 is set.
                                 if (Convert.ToBoolean(receivedArray[23] & 0x80))
                                 {
-                                    tempLocation = 0xFF;
-                                    tempLocation = tempLocation << 8;
+                                    threshold = 0xFF;
+                                    threshold = threshold << 8;
                                 }
                                 else
                                 {
-                                    tempLocation = 0x00;
+                                    threshold = 0x00;
                                 }
-                                tempLocation = tempLocation + receivedArray[23];
-                                tempLocation = tempLocation << 8;
-                                tempLocation = tempLocation + receivedArray[24];
-                                tempLocation = tempLocation << 8;
-                                tempLocation = tempLocation + receivedArray[25];
-                                SetCompression(channel, D2Value, tempLocation);
+                                threshold = threshold + receivedArray[23];
+                                threshold = threshold << 8;
+                                threshold = threshold + receivedArray[24];
+                                threshold = threshold << 8;
+                                threshold = threshold + receivedArray[25];
+                                SetCompression(channel, D2Value, threshold);
                                 break;
                         }
                     }
@@ -703,16 +703,16 @@ namespace MELVANOR
                     break;
                 case Commands.RetAmp1Link:
                 case Commands.RetAmp2Link:
-                    bool getAmp2Link;
+                    bool linkValue;
                     // 0xFF (unset) is treated as link off.
                     if (receivedArray[19] == 0xFF)
                     {
                         receivedArray[19] = 0;
                     }
-                    getAmp2Link = (receivedArray[19] != 0xFF) && Convert.ToBoolean(receivedArray[19]);
+                    linkValue = (receivedArray[19] != 0xFF) && Convert.ToBoolean(receivedArray[19]);
                     UiInvoke(() =>
                     {
-                        SetLinking(receivedArray[Received.D2LinkLocation], receivedArray[Received.D2LinkType], getAmp2Link);
+                        SetLinking(receivedArray[Received.D2LinkLocation], receivedArray[Received.D2LinkType], linkValue);
                     });
                     break;
                 default:

@@ -249,10 +249,10 @@ namespace MELVANOR
             // Always overwrites the same file. The folder is created first, or StreamWriter throws
             // DirectoryNotFoundException. WriteSaveFile clears changesMade; it is set back, since
             // the autosave file is not the user's file and the save prompt must still come.
-            string autoSaveDir = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + "IQ Configuration Files" + "\\" + "Autosave.CFG";
-            Directory.CreateDirectory(Path.GetDirectoryName(autoSaveDir));
+            string autoSavePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + "IQ Configuration Files" + "\\" + "Autosave.CFG";
+            Directory.CreateDirectory(Path.GetDirectoryName(autoSavePath));
             bool unsavedChanges = changesMade;
-            WriteSaveFile(autoSaveDir);
+            WriteSaveFile(autoSavePath);
             changesMade = unsavedChanges;
         }
         private void OpenSaveFileDialog()

@@ -254,29 +254,29 @@ namespace MELVANOR {
             foreach (RadioButton radioButton in grdCrossovers.Children.OfType<RadioButton>()) {
 
                 string uid = radioButton.Uid;
-                double tag;
+                double storedValue;
 
                 switch (activeChannel) {
                     case 0:
-                        tag = channel1.GetByName(uid);
+                        storedValue = channel1.GetByName(uid);
                         break;
                     case 1:
-                        tag = channel2.GetByName(uid);
+                        storedValue = channel2.GetByName(uid);
                         break;
                     case 2:
-                        tag = channel3.GetByName(uid);
+                        storedValue = channel3.GetByName(uid);
                         break;
                     case 3:
-                        tag = channel4.GetByName(uid);
+                        storedValue = channel4.GetByName(uid);
                         break;
                     case 4:
-                        tag = channel5.GetByName(uid);
+                        storedValue = channel5.GetByName(uid);
                         break;
                     default:
-                        tag = 0;
+                        storedValue = 0;
                         break;
                 }
-                if (Convert.ToDouble(radioButton.Tag) == tag) {
+                if (Convert.ToDouble(radioButton.Tag) == storedValue) {
                     radioButton.IsChecked = true;
                 }
             }
@@ -419,22 +419,22 @@ namespace MELVANOR {
             // band is stored under "slider" plus its TabIndex.
             foreach (var control in grdEqSliders.Children) {
                 var slider = (Slider)control;
-                String nameToLower = "slider" + slider.TabIndex;
+                String sliderName = "slider" + slider.TabIndex;
                 switch (activeChannel) {
                     case 0:
-                        slider.Value = channel1.GetByName(nameToLower);
+                        slider.Value = channel1.GetByName(sliderName);
                         break;
                     case 1:
-                        slider.Value = channel2.GetByName(nameToLower);
+                        slider.Value = channel2.GetByName(sliderName);
                         break;
                     case 2:
-                        slider.Value = channel3.GetByName(nameToLower);
+                        slider.Value = channel3.GetByName(sliderName);
                         break;
                     case 3:
-                        slider.Value = channel4.GetByName(nameToLower);
+                        slider.Value = channel4.GetByName(sliderName);
                         break;
                     case 4:
-                        slider.Value = channel5.GetByName(nameToLower);
+                        slider.Value = channel5.GetByName(sliderName);
                         break;
                 }
             }

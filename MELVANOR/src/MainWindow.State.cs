@@ -80,7 +80,7 @@ namespace MELVANOR
                                              1250, 1600, 2000, 2500, 3150, 4000, 5000, 6300, 8000, 10000, 12500, 16000, 20000 };
         private double globalDecades;
         private double decade2px;
-        private double pixeslPerdB;
+        private double pixelsPerdB;
         private Polyline Compression;
 
         // Slope choices in dB/octave; the index is what the channel settings store.
@@ -140,7 +140,7 @@ namespace MELVANOR
         private Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
 
         // The log written by WriteOutputString and closed by CloseLogFile.
-        private StreamWriter readOutput = OpenLogFile();
+        private StreamWriter logWriter = OpenLogFile();
 
         // The log goes beside the program, or to the temporary folder where the program's folder
         // cannot be written.

@@ -8,7 +8,7 @@ namespace MELVANOR
     /// <summary>
     /// The amplifier's name and the channel links of each amp (level, crossover, EQ and
     /// compression; the check box Tags are their LinkType codes). The amps' flags are not changed
-    /// here: AmpList8_checkClicked compares them with the boxes and sends what changed.
+    /// here: ApplyLinkSettings compares them with the boxes and sends what changed.
     /// </summary>
     public partial class SettingsWindow : Window
     {
