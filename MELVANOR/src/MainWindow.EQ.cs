@@ -434,7 +434,6 @@ namespace MELVANOR
                 axisLine.Y2 = cnvsGridLines.Height;
                 axisLine.HorizontalAlignment = HorizontalAlignment.Left;
                 axisLine.VerticalAlignment = VerticalAlignment.Center;
-                double inc = Math.Log10(freq / 20.0) * decade2px;
                 Canvas.SetLeft(axisLine, Math.Log10(freq / 20.0) * decade2px);
                 axisLine.StrokeThickness = 1.5;
                 axisLine.Opacity = 0.75;
@@ -612,7 +611,6 @@ namespace MELVANOR
             {
                 // Set working variables to populate frequency and GAIN values from current sliders
                 double fc = frequencyValues[slider.TabIndex];
-                String sliderName = "slider" + slider.TabIndex;
                 inPoints.Clear();
                 // The curve is bracketed by 0 dB points at 20 Hz and 20 kHz, so the filled
                 // polyline closes along the 0 dB line.
@@ -627,8 +625,7 @@ namespace MELVANOR
                     // Calculate gain for the given frequency of current slider
                     G = FreqRes(p, fc, 4.318, slider.Value);
                     // Every band uses the fixed Q of 4.318.
-                    Point pt = new Point(p, G);
-                    inPoints.Add(pt);
+                    inPoints.Add(new Point(p, G));
                 }
                 inPoints.Add(new Point(20000, 0));
 

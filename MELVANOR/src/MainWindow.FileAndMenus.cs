@@ -621,8 +621,7 @@ namespace MELVANOR
                     Process.Start(AppDomain.CurrentDomain.BaseDirectory + @"\MelvanorHelp.chm");
                     break;
                 case (byte)10:  //About
-                    AboutMelvanor About = new AboutMelvanor(this); //owner
-                    About.ShowDialog();
+                    new AboutMelvanor(this).ShowDialog(); //owner
                     break;
             }
         }

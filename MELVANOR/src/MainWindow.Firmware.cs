@@ -38,7 +38,6 @@ namespace MELVANOR
         private void SliderLostFocus(object sender, RoutedEventArgs e)
         {
             Slider currentSlider = (Slider)sender;
-            string uid = currentSlider.Uid;
             Label currentLabel = new Label();
             bool eqLabelFound = false;
 
@@ -68,7 +67,6 @@ namespace MELVANOR
 
             Storyboard sb = new Storyboard();
             ScaleTransform aLabelScaleTransform = new ScaleTransform(1.0, 1.0);
-            ScaleTransform _ScaleTransform = new ScaleTransform(1.0, 1.0);
             currentLabel.RenderTransformOrigin = new Point(0.5, 0.5);
             currentLabel.RenderTransform = aLabelScaleTransform;
 
@@ -139,7 +137,6 @@ namespace MELVANOR
 
             Storyboard sb = new Storyboard();
             ScaleTransform aLabelScaleTransform = new ScaleTransform(1.0, 1.0);
-            ScaleTransform _ScaleTransform = new ScaleTransform(1.0, 1.0);
             theButton.RenderTransformOrigin = new Point(0.5, 0.5);
             theButton.RenderTransform = aLabelScaleTransform;
 
@@ -175,8 +172,7 @@ namespace MELVANOR
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception theException = (Exception)e.ExceptionObject;
-            WriteExceptionFile(theException);
+            WriteExceptionFile((Exception)e.ExceptionObject);
         }
 
         private static void WriteExceptionFile(Exception e)
@@ -241,7 +237,7 @@ namespace MELVANOR
                 message = "There was a problem installing the bootloader driver, please try the following." + "\n\n";
             }
             
-            MessageBoxResult theResult = MessageBoxWrapper.Show(window, message +
+            return MessageBoxWrapper.Show(window, message +
                 "1) Remove power from amplifier.\n" +
                 "2) Plug USB cable in to computer.\n" +
                 "3) Press and hold the Panel Lock Button\n" +
@@ -255,8 +251,6 @@ namespace MELVANOR
                 "hubs to reduce update time.",
                 "Device Not Found",
                 MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-
-            return theResult;
         }
 
         public void LoadNewFirmware()
@@ -647,8 +641,7 @@ namespace MELVANOR
                 string password = @"KEY_PLACEHOLDER!"; // Your Key Here
                 UnicodeEncoding UE = new UnicodeEncoding();
                 byte[] key = UE.GetBytes(password);
-                string cryptFile = outputFile;
-                FileStream fsCrypt = new FileStream(cryptFile, FileMode.Create);
+                FileStream fsCrypt = new FileStream(outputFile, FileMode.Create);
 
                 RijndaelManaged RMCrypto = new RijndaelManaged();
                 RMCrypto.BlockSize = 256;

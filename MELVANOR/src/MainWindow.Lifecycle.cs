@@ -144,8 +144,6 @@ namespace MELVANOR
             Application.Current.DispatcherUnhandledException += App_DispatcherUnhandledException;
             this.AddHandler(System.Windows.Input.Keyboard.KeyDownEvent, new System.Windows.Input.KeyEventHandler(HandleKeyDownEvent));
 
-            TextBlock EQTextBlock = new TextBlock();
-            EQTextBlock.Inlines.Add(new Bold(new Run("EQ"))); 
             this.Title = "MelvaNor ";
             drawEQFrequencies();
             drawCompressorLines();
@@ -191,7 +189,7 @@ namespace MELVANOR
                     double.TryParse(readPref.ReadLine(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delayIncrementValue);
                     if (delayIncrementValue == 0)
                     {//set this to the default if it was never set from being blank
-                        delayIncrementValue = delayIncrementValue = 0.02;
+                        delayIncrementValue = 0.02;
                     }
 
                     //Set critical items
@@ -452,8 +450,7 @@ namespace MELVANOR
             try
             {
                 // Load the XML file from the update location.
-                string ThisFile = "https://www.updates.example/app/misc/melvanor/update/tweequpdate.xml";
-                reader = new XmlTextReader(ThisFile);
+                reader = new XmlTextReader("https://www.updates.example/app/misc/melvanor/update/tweequpdate.xml");
                 // A document carrying a DTD throws here and is handled like any other read
                 // failure: no update is offered.
                 reader.DtdProcessing = DtdProcessing.Prohibit;
@@ -638,8 +635,7 @@ namespace MELVANOR
                         result = HidD_GetAttributes(deviceHandle, ref DeviceAttributes);
                         result = HidD_GetPreparsedData(deviceHandle, out preparsedData);
 
-                        Int32 returnValue = new Int32();
-                        returnValue = HidP_GetCaps(preparsedData, ref Capabilities);
+                        HidP_GetCaps(preparsedData, ref Capabilities);
 
                         // The GUI is disabled before the first request goes out, and pollTimeout
                         // is started only after it.

@@ -58,12 +58,10 @@ namespace MELVANOR
             {
                 return;
             }
-            decimal number;
             int threshold;
             byte channel;
             int D2Value;
             double slider;
-            bool nonEQChannel = false;
             switch ((Commands)receivedArray[3])
             {
                 case Commands.Ack:

@@ -242,7 +242,7 @@ namespace MELVANOR
         {
             // This DispatcherTimer constructor starts the timer at once. It ticks on the UI thread
             // at Background priority, and each call creates a new timer.
-            timer = new DispatcherTimer(TimeSpan.FromMinutes(autoSaveIntervalMinutes), DispatcherPriority.Background, DoAutoSave, Dispatcher);
+            autoSaveTimer = new DispatcherTimer(TimeSpan.FromMinutes(autoSaveIntervalMinutes), DispatcherPriority.Background, DoAutoSave, Dispatcher);
         }
         private void DoAutoSave(object sender, EventArgs e)
         {
@@ -520,7 +520,6 @@ namespace MELVANOR
         private void delay_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             DoubleUpDown ctrl = (DoubleUpDown)sender;
-            string controlName = ctrl.Name;
             // An empty box is refilled with the current value when focus leaves.
             if (ctrl.Text == "")
                 ctrl.Text = ctrl.Value.ToString();

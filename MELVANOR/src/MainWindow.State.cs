@@ -130,8 +130,8 @@ namespace MELVANOR
         private System.Timers.Timer gainTimer = new System.Timers.Timer(100);
         private System.Timers.Timer delayTimer = new System.Timers.Timer(100);
         private System.Timers.Timer scanTimeout = new System.Timers.Timer(1000);
-        // The autosave timer, created by StartAutoSave.
-        private DispatcherTimer timer;
+        // Created by StartAutoSave.
+        private DispatcherTimer autoSaveTimer;
         private Thread viewerThread;
         #endregion
 

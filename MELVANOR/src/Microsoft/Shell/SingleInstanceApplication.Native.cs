@@ -47,7 +47,7 @@ namespace Microsoft.Shell
             finally
             {
                 // This runs on every path, after the strings have been copied into managed memory.
-                IntPtr p = _LocalFree(argv);
+                _LocalFree(argv);
             }
         }
 
