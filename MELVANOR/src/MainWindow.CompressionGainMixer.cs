@@ -216,7 +216,7 @@ namespace MELVANOR
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
-            usbPacket[2] = 0x22;                //RequestCompression
+            usbPacket[2] = (byte)Commands.GetCompression;                //RequestCompression
             // The serial fills bytes 3–16 and the copy length is the string length, so it must be
             // at most 14 characters to leave bytes 17 onward for channel and type.
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
@@ -398,7 +398,7 @@ namespace MELVANOR
 
                 usbPacket[0] = 0xFF;                //Begin
                 usbPacket[1] = 0x55;                //SUB
-                usbPacket[2] = 0x21;                //Send Compression
+                usbPacket[2] = (byte)Commands.SetCompression;                //Send Compression
                 Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
                 usbPacket[17] = channel;             //Channel
                 usbPacket[18] = compressionType;     //Compression Type
@@ -438,7 +438,7 @@ namespace MELVANOR
             {
                 usbPacket[0] = 0xFF;                //Begin
                 usbPacket[1] = 0x55;                //SUB
-                usbPacket[2] = 0x21;                //Send Compression
+                usbPacket[2] = (byte)Commands.SetCompression;                //Send Compression
                 Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
                 usbPacket[17] = channel;            //Channel
                 usbPacket[18] = compressionType;    //Compression Type
@@ -554,7 +554,7 @@ namespace MELVANOR
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
-            usbPacket[2] = 0x1F;                //RequestChannelGain
+            usbPacket[2] = (byte)Commands.GetChannelGain;                //RequestChannelGain
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
 
@@ -625,7 +625,7 @@ namespace MELVANOR
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
-            usbPacket[2] = 0x1E;                //SendChannelGain
+            usbPacket[2] = (byte)Commands.SetChannelGain;                //SendChannelGain
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
             usbPacket[18] = (byte)(rawValue >> 16);
@@ -750,7 +750,7 @@ namespace MELVANOR
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
-            usbPacket[2] = 0x2B;                //RequestInputMixer
+            usbPacket[2] = (byte)Commands.GetInputMixer;                //RequestInputMixer
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
 
@@ -810,7 +810,7 @@ namespace MELVANOR
 
             usbPacket[0] = 0xFF;                //Begin
             usbPacket[1] = 0x55;                //SUB
-            usbPacket[2] = 0x2A;                //SendInputMixer
+            usbPacket[2] = (byte)Commands.SetInputMixer;                //SendInputMixer
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = channel;            //Channel
             usbPacket[18] = rcaMask;            //RCA Values
@@ -935,7 +935,7 @@ namespace MELVANOR
             usbPacket[1] = 0x55;                //SUB
             // The command byte is 0x25 only when linkLocation is 0x25; every other value sends
             // 0x28.
-            usbPacket[2] = (linkLocation == 0x25 ? (byte)0x25 : (byte)0x28 );                //RequestChannelLevelLinking
+            usbPacket[2] = (linkLocation == Amp1LinkRequest ? Amp1LinkRequest : Amp2LinkRequest);                //RequestChannelLevelLinking
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, usbPacket, 3, serialNumber.Length); //Serial Number
             usbPacket[17] = linkType;           //LinkingType
 

@@ -733,7 +733,7 @@ namespace MELVANOR
             //Base
             b[0] = 0xFF;
             b[1] = 0x55;
-            b[2] = 0x18;
+            b[2] = (byte)Commands.SetCrossover;
 
             //SN
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, b, 3, serialNumber.Length);
@@ -787,7 +787,7 @@ namespace MELVANOR
             //Base
             b2[0] = 0xFF;
             b2[1] = 0x55;
-            b2[2] = 0x18;
+            b2[2] = (byte)Commands.SetCrossover;
 
             //SN
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, b2, 3, serialNumber.Length);
@@ -891,7 +891,7 @@ namespace MELVANOR
             //Base
             b[0] = 0xFF;
             b[1] = 0x55;
-            b[2] = 0x19;
+            b[2] = (byte)Commands.GetCrossover;
 
             //SN
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, b, 3, serialNumber.Length);

@@ -930,7 +930,7 @@ namespace MELVANOR
             // Send packet out to initial write
             outBuffer[0x00] = 0xFF;
             outBuffer[0x01] = 0x55;
-            outBuffer[0x02] = 0x13;
+            outBuffer[0x02] = (byte)Commands.SetEq;
             // The serial number fills bytes 3 to 0x10, so it must be at most 14 characters. A
             // longer one has its tail overwritten by the channel and slider bytes. Past the buffer
             // end, ConstrainedCopy throws.
@@ -978,7 +978,7 @@ namespace MELVANOR
             // Send packet out to initial write
             outBuffer[0x00] = 0xFF;
             outBuffer[0x01] = 0x55;
-            outBuffer[0x02] = 0x16;
+            outBuffer[0x02] = (byte)Commands.DefeatEQ;
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, outBuffer, 3, serialNumber.Length);
 
             // Setting values
@@ -1002,7 +1002,7 @@ namespace MELVANOR
             // Send packet out to initial write
             outBuffer[0x00] = 0xFF;
             outBuffer[0x01] = 0x55;
-            outBuffer[0x02] = 0x14;
+            outBuffer[0x02] = (byte)Commands.GetEq;
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, outBuffer, 3, serialNumber.Length);
 
 

@@ -603,7 +603,7 @@ namespace MELVANOR
                             Byte[] outputBuffer = new Byte[17];
                             outputBuffer[0] = 0xFF;
                             outputBuffer[1] = 0x55;
-                            outputBuffer[2] = 51;
+                            outputBuffer[2] = (byte)Commands.ResetMemChip;
                             Array.ConstrainedCopy(GetBytes(activeSerialNumber), 0, outputBuffer, 3, activeSerialNumber.Length);
                             WriteOutputString("Sending Reset");
                             SendUSB(outputBuffer);

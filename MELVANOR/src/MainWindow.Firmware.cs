@@ -217,7 +217,7 @@ namespace MELVANOR
                 WriteOutputString("Send Enter Bootloader");
                 packet[0] = 0xFF;
                 packet[1] = 0x55;
-                packet[2] = 0xFF;
+                packet[2] = (byte)Commands.EnterBootloader;
                 Array.ConstrainedCopy(GetBytes(activeSerialNumber), 0, packet, 3, activeSerialNumber.Length);
                 Array.ConstrainedCopy(GetBytes(boot), 0, packet, 17, boot.Length);
 
@@ -417,8 +417,8 @@ namespace MELVANOR
                         System.Threading.Thread.Sleep(100);
 
                         //get complete status
-                        setupPacket.RequestType = 0xC0;
-                        setupPacket.Request = 111;
+                        setupPacket.RequestType = Bootloader.ReadData;
+                        setupPacket.Request = Bootloader.GetResult;
                         setupPacket.Value = 0;
                         setupPacket.Index = 0;
                         setupPacket.Length = 1;
@@ -532,8 +532,8 @@ namespace MELVANOR
             System.Threading.Thread.Sleep(5);
 
             //exit bootloader mode
-            setupPacket.RequestType = 0x40;
-            setupPacket.Request = 104;
+            setupPacket.RequestType = Bootloader.WriteData;
+            setupPacket.Request = Bootloader.Reset;
             setupPacket.Value = 0;
             setupPacket.Index = 0;
             setupPacket.Length = 0;
@@ -589,8 +589,8 @@ namespace MELVANOR
 
         public void MassErase()
         {
-            setupPacket.RequestType = 0x40;
-            setupPacket.Request = 99;
+            setupPacket.RequestType = Bootloader.WriteData;
+            setupPacket.Request = Bootloader.MassErase;
             setupPacket.Value = 0;
             setupPacket.Index = 0;
             setupPacket.Length = 0;
@@ -602,8 +602,8 @@ namespace MELVANOR
             System.Threading.Thread.Sleep(2000);
 
             //request erase code
-            setupPacket.RequestType = 0xC0;
-            setupPacket.Request = 111;
+            setupPacket.RequestType = Bootloader.ReadData;
+            setupPacket.Request = Bootloader.GetResult;
             setupPacket.Length = 1;
 
             result = WinUsb_ControlTransfer(myDevInfo.winUsbHandle,

@@ -118,7 +118,7 @@ namespace MELVANOR
 
             reportBuffer[0] = 0xFF; //start of packet
             reportBuffer[1] = 0x55;
-            reportBuffer[2] = 0x17;//resetEQ command
+            reportBuffer[2] = (byte)Commands.ResetEQ;//resetEQ command
 
             // The serial is copied in from byte 3, using its character count as the byte count.
             // The channel is written after the copy, so byte 17 always holds it, even when a
@@ -170,7 +170,7 @@ namespace MELVANOR
         private void Window_ContentRendered(object sender, EventArgs e)
         {
             WriteOutputString(string.Format("{0} 64 bit system (true/false): {1}", Environment.OSVersion, Environment.Is64BitOperatingSystem));
-            WriteOutputString(string.Format("MelvaNor version: {0}", "2.4.3.0"));
+            WriteOutputString(string.Format("MelvaNor version: {0}", VersionInformation.GUIVersion));
             WriteOutputString();
             WriteOutputString();
 
@@ -499,8 +499,7 @@ namespace MELVANOR
                 }
             }
 
-            // Must match the version string logged in Window_ContentRendered.
-            Version thisVersion = new Version("2.4.3.0");
+            Version thisVersion = new Version(VersionInformation.GUIVersion);
 
             //compare versions, only offering a download link that opens as a web page
             Uri downloadUri;

@@ -607,7 +607,7 @@ namespace MELVANOR
             sendPacket[0] = 255;
             sendPacket[1] = 85;
             // The total packet is 18 bytes.
-            sendPacket[2] = 28;
+            sendPacket[2] = (byte)Commands.GetTimeDelay;
             // The serial number is copied into bytes 3 to 16, so it may be at most 14 bytes. A
             // longer serial makes ConstrainedCopy throw. The copy length uses the string length,
             // so GetBytes must give one byte per character.

@@ -248,7 +248,7 @@ namespace MELVANOR
 
             buffer[0] = 0xFF;
             buffer[1] = 0x55;
-            buffer[2] = 0x2E;
+            buffer[2] = (byte)Commands.GetSpeakerLocation;
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, buffer, 3, serialNumber.Length);
             buffer[17] = channel;
             SendUSB(buffer);
@@ -330,7 +330,7 @@ namespace MELVANOR
 
             buffer[0] = 0xFF;
             buffer[1] = 0x55;
-            buffer[2] = 0x2D;
+            buffer[2] = (byte)Commands.SetSpeakerLocation;
             Array.ConstrainedCopy(GetBytes(serialNumber), 0, buffer, 3, serialNumber.Length);
             buffer[17] = channel;
             buffer[18] = speakerLocation;
@@ -355,7 +355,7 @@ namespace MELVANOR
 
             buffer[0] = 0xFF;
             buffer[1] = 0x55;
-            buffer[2] = 0x34;
+            buffer[2] = (byte)Commands.SendChime;
             // The serial comes from activeSerialNumber, not a parameter, so this always targets
             // the active device.
             Array.ConstrainedCopy(GetBytes(activeSerialNumber), 0, buffer, 3, activeSerialNumber.Length);
