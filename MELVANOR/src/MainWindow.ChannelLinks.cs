@@ -33,10 +33,10 @@ namespace MELVANOR
 			bool tempEqCheck = false;
 			bool tempCompCheck = false;
 
-			dc.changesMade = true;
+			changesMade = true;
 
 			//if amplifier ARE NOT bridged
-			if (!dc.amp1.Bridged)
+			if (!amp1.Bridged)
 			{
 				// The flags are read after this call, so they only hold the checkbox state if
 				// UiInvoke has run the delegate by then.
@@ -68,29 +68,29 @@ namespace MELVANOR
 				}));
 
 				//pake ini buat apply level ke channel
-				if (!dc.amp1.LevelLink && tempLevelCheck)
+				if (!amp1.LevelLink && tempLevelCheck)
 				{
 					//apply the original channel 1 level to channel 2
-					dc.SendGainPacket(dc.activeSerialNumber, 1, dc.channel1.GetByName("channelLevel"));
+					SendGainPacket(activeSerialNumber, 1, channel1.GetByName("channelLevel"));
 				}
 				
 				//level check
-				if (dc.amp1.LevelLink != tempLevelCheck)
+				if (amp1.LevelLink != tempLevelCheck)
 				{
 					// This must stay after the push above, which tests the old flag. Set it
 					// earlier and the values would never be sent.
-					dc.amp1.LevelLink = tempLevelCheck;
-					if (dc.amp1.LevelLink)
+					amp1.LevelLink = tempLevelCheck;
+					if (amp1.LevelLink)
 					{
 						// The section numbers passed to CopyTo (0 level, 1 crossover, 2 EQ, 4
 						// compression) match the checkbox tags and the link packet index.
-						dc.channel1.CopyTo(dc.channel2, 0);//level
+						channel1.CopyTo(channel2, 0);//level
 						//refresh GUI if channel 2 selected
-						if (dc.activeChannel == 1)
+						if (activeChannel == 1)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 1)
 									{
@@ -105,45 +105,45 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x24, 0, dc.amp1.LevelLink);
+					SendLinkingPacket(activeSerialNumber, 0x24, 0, amp1.LevelLink);
 				}
 				
 				//pake ini buat apply filters ke channel 2
-				if (!dc.amp1.XoverLink && tempXoverCheck)
+				if (!amp1.XoverLink && tempXoverCheck)
 				{
 					// Channel index 1 is channel 2. The third argument is 1 for high-pass and 0
 					// for low-pass.
-					dc.SendXoverPacket(dc.activeSerialNumber, 1, 1, (int)dc.channel1.GetByName("highPassFreq"));
-					dc.SendXoverPacket(dc.activeSerialNumber, 1, 0, (int)dc.channel1.GetByName("lowPassFreq"));
+					SendXoverPacket(activeSerialNumber, 1, 1, (int)channel1.GetByName("highPassFreq"));
+					SendXoverPacket(activeSerialNumber, 1, 0, (int)channel1.GetByName("lowPassFreq"));
 
-					byte tempCurve = Convert.ToByte(dc.channel1.GetByName("highPassCurveType"));
+					byte tempCurve = Convert.ToByte(channel1.GetByName("highPassCurveType"));
 					// Convert.ToInt16 throws OverflowException for a stored index outside the
 					// Int16 range.
-					int tempSlopeIndex = Convert.ToInt16(dc.channel1.GetByName("highPassSlopeIndex"));
+					int tempSlopeIndex = Convert.ToInt16(channel1.GetByName("highPassSlopeIndex"));
 					// Curve type 0 steps 6 per slope index and every other type steps 12. For
 					// example, index 3 sends 18 for curve 0 and 36 otherwise.
-					dc.SendXoverPacket(dc.activeSerialNumber, 1, 1, tempCurve,
+					SendXoverPacket(activeSerialNumber, 1, 1, tempCurve,
 						((tempCurve == 0) ? tempSlopeIndex * 6 : tempSlopeIndex * 12));
 
-					tempCurve = Convert.ToByte(dc.channel1.GetByName("lowPassCurveType"));
-					tempSlopeIndex = Convert.ToInt16(dc.channel1.GetByName("lowPassSlopeIndex"));
-					dc.SendXoverPacket(dc.activeSerialNumber, 1, 0, tempCurve,
+					tempCurve = Convert.ToByte(channel1.GetByName("lowPassCurveType"));
+					tempSlopeIndex = Convert.ToInt16(channel1.GetByName("lowPassSlopeIndex"));
+					SendXoverPacket(activeSerialNumber, 1, 0, tempCurve,
 						((tempCurve == 0) ? tempSlopeIndex * 6 : tempSlopeIndex * 12));
 				}
 				
 				//crossover check
-				if (dc.amp1.XoverLink != tempXoverCheck)
+				if (amp1.XoverLink != tempXoverCheck)
 				{
-					dc.amp1.XoverLink = tempXoverCheck;
-					if (dc.amp1.XoverLink)
+					amp1.XoverLink = tempXoverCheck;
+					if (amp1.XoverLink)
 					{
-						dc.channel1.CopyTo(dc.channel2, 1);//crossover level
+						channel1.CopyTo(channel2, 1);//crossover level
 						//refresh GUI if channel 2 selected
-						if (dc.activeChannel == 1)
+						if (activeChannel == 1)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 1)
 									{
@@ -155,22 +155,22 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x24, 1, dc.amp1.XoverLink);
+					SendLinkingPacket(activeSerialNumber, 0x24, 1, amp1.XoverLink);
 				}
 
 				//equalization check
-				if (dc.amp1.EQLink != tempEqCheck)
+				if (amp1.EQLink != tempEqCheck)
 				{
-					dc.amp1.EQLink = tempEqCheck;
-					if (dc.amp1.EQLink)
+					amp1.EQLink = tempEqCheck;
+					if (amp1.EQLink)
 					{
-						dc.channel1.CopyTo(dc.channel2, 2);//equalization
+						channel1.CopyTo(channel2, 2);//equalization
 						//refresh GUI if channel 2 selected
-						if (dc.activeChannel == 1)
+						if (activeChannel == 1)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 1)
 									{
@@ -182,32 +182,32 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x24, 2, dc.amp1.EQLink);
+					SendLinkingPacket(activeSerialNumber, 0x24, 2, amp1.EQLink);
 				}
 				
 				//compression check
-				if (!dc.amp1.CompressionLink && tempCompCheck)
+				if (!amp1.CompressionLink && tempCompCheck)
 				{
 					//apply the original channel 1 compression settings to channel 2
-					dc.SendCompressionPacket(dc.activeSerialNumber, 1, 0, (int)dc.channel1.GetByName("intAttack"));
-					dc.SendCompressionPacket(dc.activeSerialNumber, 1, 1, (int)dc.channel1.GetByName("intRelease"));
+					SendCompressionPacket(activeSerialNumber, 1, 0, (int)channel1.GetByName("intAttack"));
+					SendCompressionPacket(activeSerialNumber, 1, 1, (int)channel1.GetByName("intRelease"));
 					// Ratio and threshold go in one packet under index 2.
-					dc.SendCompressionPacket(dc.activeSerialNumber, 1, 2, dc.channel1.GetByName("txtRatio"), dc.channel1.GetByName("doubleThreshold"));
+					SendCompressionPacket(activeSerialNumber, 1, 2, channel1.GetByName("txtRatio"), channel1.GetByName("doubleThreshold"));
 				}
 
 				//compression check
-				if (dc.amp1.CompressionLink != tempCompCheck)
+				if (amp1.CompressionLink != tempCompCheck)
 				{
-					dc.amp1.CompressionLink = tempCompCheck;
-					if (dc.amp1.CompressionLink)
+					amp1.CompressionLink = tempCompCheck;
+					if (amp1.CompressionLink)
 					{
-						dc.channel1.CopyTo(dc.channel2, 4);//compression
+						channel1.CopyTo(channel2, 4);//compression
 						//refresh GUI if channel 2 selected
-						if (dc.activeChannel == 1)
+						if (activeChannel == 1)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 1)
 									{
@@ -219,12 +219,12 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x24, 4, dc.amp1.CompressionLink);
+					SendLinkingPacket(activeSerialNumber, 0x24, 4, amp1.CompressionLink);
 				}
 			}//end if statement for amp1 checkboxes
 
 			//IF AMPLIFIER 2 FILTER SETTINGS ARE DIFFERENT (AND AMP2 IS AVAILABLE)
-			if (!dc.amp2.Bridged)
+			if (!amp2.Bridged)
 			{
 				// These are the same steps as amp1, applied to channel 3→4 (indices 2→3) with link
 				// code 0x27.
@@ -252,25 +252,25 @@ namespace MELVANOR
 				}));
 
 				//pake ini buat apply level ke channel
-				if (!dc.amp2.LevelLink && tempLevelCheck)
+				if (!amp2.LevelLink && tempLevelCheck)
 				{
 					//apply the original channel 3 level to channel 4
-					dc.SendGainPacket(dc.activeSerialNumber, 3, dc.channel3.GetByName("channelLevel"));
+					SendGainPacket(activeSerialNumber, 3, channel3.GetByName("channelLevel"));
 				}
 				
 				//level check
-				if (dc.amp2.LevelLink != tempLevelCheck)
+				if (amp2.LevelLink != tempLevelCheck)
 				{
-					dc.amp2.LevelLink = tempLevelCheck;
-					if (dc.amp2.LevelLink)
+					amp2.LevelLink = tempLevelCheck;
+					if (amp2.LevelLink)
 					{
-						dc.channel3.CopyTo(dc.channel4, 0);//level
+						channel3.CopyTo(channel4, 0);//level
 						//refresh GUI if channel 4 selected
-						if (dc.activeChannel == 3)
+						if (activeChannel == 3)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 3)
 									{
@@ -282,39 +282,39 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x27, 0, dc.amp2.LevelLink);
+					SendLinkingPacket(activeSerialNumber, 0x27, 0, amp2.LevelLink);
 				}
 				
 				//pake ini buat apply filters ke channel 4
-				if (!dc.amp2.XoverLink && tempXoverCheck)
+				if (!amp2.XoverLink && tempXoverCheck)
 				{
-					dc.SendXoverPacket(dc.activeSerialNumber, 3, 1, (int)dc.channel3.GetByName("highPassFreq"));
-					dc.SendXoverPacket(dc.activeSerialNumber, 3, 0, (int)dc.channel3.GetByName("lowPassFreq"));
+					SendXoverPacket(activeSerialNumber, 3, 1, (int)channel3.GetByName("highPassFreq"));
+					SendXoverPacket(activeSerialNumber, 3, 0, (int)channel3.GetByName("lowPassFreq"));
 
-					byte tempCurve = Convert.ToByte(dc.channel3.GetByName("highPassCurveType"));
-					int tempSlopeIndex = Convert.ToInt16(dc.channel3.GetByName("highPassSlopeIndex"));
-					dc.SendXoverPacket(dc.activeSerialNumber, 3, 1, tempCurve,
+					byte tempCurve = Convert.ToByte(channel3.GetByName("highPassCurveType"));
+					int tempSlopeIndex = Convert.ToInt16(channel3.GetByName("highPassSlopeIndex"));
+					SendXoverPacket(activeSerialNumber, 3, 1, tempCurve,
 						((tempCurve == 0) ? tempSlopeIndex * 6 : tempSlopeIndex * 12));
 
-					tempCurve = Convert.ToByte(dc.channel3.GetByName("lowPassCurveType"));
-					tempSlopeIndex = Convert.ToInt16(dc.channel3.GetByName("lowPassSlopeIndex"));
-					dc.SendXoverPacket(dc.activeSerialNumber, 3, 0, tempCurve,
+					tempCurve = Convert.ToByte(channel3.GetByName("lowPassCurveType"));
+					tempSlopeIndex = Convert.ToInt16(channel3.GetByName("lowPassSlopeIndex"));
+					SendXoverPacket(activeSerialNumber, 3, 0, tempCurve,
 						((tempCurve == 0) ? tempSlopeIndex * 6 : tempSlopeIndex * 12));
 				}
 
 				//crossover check
-				if (dc.amp2.XoverLink != tempXoverCheck)
+				if (amp2.XoverLink != tempXoverCheck)
 				{
-					dc.amp2.XoverLink = tempXoverCheck;
-					if (dc.amp2.XoverLink)
+					amp2.XoverLink = tempXoverCheck;
+					if (amp2.XoverLink)
 					{
-						dc.channel3.CopyTo(dc.channel4, 1);//crossover level
+						channel3.CopyTo(channel4, 1);//crossover level
 						//refresh GUI if channel 4 selected
-						if (dc.activeChannel == 3)
+						if (activeChannel == 3)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 3)
 									{
@@ -326,22 +326,22 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x27, 1, dc.amp2.XoverLink);
+					SendLinkingPacket(activeSerialNumber, 0x27, 1, amp2.XoverLink);
 				}
 
 				//equalization check
-				if (dc.amp2.EQLink != tempEqCheck)
+				if (amp2.EQLink != tempEqCheck)
 				{
-					dc.amp2.EQLink = tempEqCheck;
-					if (dc.amp2.EQLink)
+					amp2.EQLink = tempEqCheck;
+					if (amp2.EQLink)
 					{
-						dc.channel3.CopyTo(dc.channel4, 2);//equalization
+						channel3.CopyTo(channel4, 2);//equalization
 						//refresh GUI if channel 4 selected
-						if (dc.activeChannel == 3)
+						if (activeChannel == 3)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 3)
 									{
@@ -353,31 +353,31 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x27, 2, dc.amp2.EQLink);
+					SendLinkingPacket(activeSerialNumber, 0x27, 2, amp2.EQLink);
 				}
 				
 				//compression check
-				if (!dc.amp2.CompressionLink && tempCompCheck)
+				if (!amp2.CompressionLink && tempCompCheck)
 				{
 					//apply the original channel 3 compression settings to channel 4
-					dc.SendCompressionPacket(dc.activeSerialNumber, 3, 0, (int)dc.channel3.GetByName("intAttack"));
-					dc.SendCompressionPacket(dc.activeSerialNumber, 3, 1, (int)dc.channel3.GetByName("intRelease"));
-					dc.SendCompressionPacket(dc.activeSerialNumber, 3, 2, dc.channel3.GetByName("txtRatio"), dc.channel3.GetByName("doubleThreshold"));
+					SendCompressionPacket(activeSerialNumber, 3, 0, (int)channel3.GetByName("intAttack"));
+					SendCompressionPacket(activeSerialNumber, 3, 1, (int)channel3.GetByName("intRelease"));
+					SendCompressionPacket(activeSerialNumber, 3, 2, channel3.GetByName("txtRatio"), channel3.GetByName("doubleThreshold"));
 				}
 
 				//compression check
-				if (dc.amp2.CompressionLink != tempCompCheck)
+				if (amp2.CompressionLink != tempCompCheck)
 				{
-					dc.amp2.CompressionLink = tempCompCheck;
-					if (dc.amp2.CompressionLink)
+					amp2.CompressionLink = tempCompCheck;
+					if (amp2.CompressionLink)
 					{
-						dc.channel3.CopyTo(dc.channel4, 4);//compression
+						channel3.CopyTo(channel4, 4);//compression
 						//refresh GUI if channel 4 selected
-						if (dc.activeChannel == 3)
+						if (activeChannel == 3)
 						{
 							UiInvoke(new Action(() =>
 							{
-								foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+								foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 								{
 									if (btn.IsVisible && Convert.ToByte(btn.Tag) == 3)
 									{
@@ -389,42 +389,42 @@ namespace MELVANOR
 						}
 					}
 					//send data to amp, no pop up box
-					dc.SendLinkingPacket(dc.activeSerialNumber, 0x27, 4, dc.amp2.CompressionLink);
+					SendLinkingPacket(activeSerialNumber, 0x27, 4, amp2.CompressionLink);
 				}
 			}//end if statement for amp2 checkboxes
 			UiInvoke(new Action(delegate()
 			{
 				   // The name is only sent and the list only rebuilt when the text actually
 				   // changed.
-				   if (dc.activeName != settings.txtAmpName.Text)
+				   if (activeName != settings.txtAmpName.Text)
 				   {
-					   dc.activeName = settings.txtAmpName.Text;
-					   dc.SendAmplifierName(dc.activeSerialNumber, dc.activeName);
+					   activeName = settings.txtAmpName.Text;
+					   SendAmplifierName(activeSerialNumber, activeName);
 					   //update the amp list item
-					   if (dc.cmboAmpList.Items.Count > 0)
+					   if (cmboAmpList.Items.Count > 0)
 					   {
 						   // This stays true while the list is rebuilt and is cleared at the end.
 						   // Resetting ItemsSource drops the selection, so the index is saved
 						   // first and restored.
-						   dc.updatingList = true;
-						   int tempIndex = dc.cmboAmpList.SelectedIndex;
+						   updatingList = true;
+						   int tempIndex = cmboAmpList.SelectedIndex;
 						   // The entry must contain "(IQ", otherwise index 1 is out of range. "Old
 						   // (IQ…" becomes "New (IQ…", with everything after the first "(IQ" kept.
-						   string[] tempComboParts = dc.deviceComboList[dc.cmboAmpList.SelectedIndex].Split(new string[] { "(IQ" }, StringSplitOptions.None);
-						   dc.deviceComboList[dc.cmboAmpList.SelectedIndex] = dc.activeName + " (IQ" + tempComboParts[1];
-						   dc.deviceNameList[dc.cmboAmpList.SelectedIndex] = dc.activeName;
+						   string[] tempComboParts = deviceComboList[cmboAmpList.SelectedIndex].Split(new string[] { "(IQ" }, StringSplitOptions.None);
+						   deviceComboList[cmboAmpList.SelectedIndex] = activeName + " (IQ" + tempComboParts[1];
+						   deviceNameList[cmboAmpList.SelectedIndex] = activeName;
 
 						   // Clearing first forces WPF to rebind, because assigning the same list
 						   // instance again would not refresh the items.
-						   dc.cmboAmpList.ItemsSource = null;
-						   dc.cmboAmpList.ItemsSource = dc.deviceComboList;
-						   dc.cmboAmpList.SelectedIndex = tempIndex;
-						   dc.updatingList = false;
+						   cmboAmpList.ItemsSource = null;
+						   cmboAmpList.ItemsSource = deviceComboList;
+						   cmboAmpList.SelectedIndex = tempIndex;
+						   updatingList = false;
 					   }
 				   }
 
 				   //reload grid
-				   foreach (RadioButton btn in dc.grdChannels.Children.OfType<RadioButton>())
+				   foreach (RadioButton btn in grdChannels.Children.OfType<RadioButton>())
 				   {
 					   // Only the first checked channel is re-toggled, so whichever channel is
 					   // shown reloads once after all copies.
@@ -438,10 +438,10 @@ namespace MELVANOR
 
 				   // The busy indicator and GUI are only released here, after every packet above
 				   // has been sent.
-				   dc.StopBusyIndicator();
-				   dc.EnableGUI();
+				   StopBusyIndicator();
+				   EnableGUI();
 			   }));
-			dc.viewerThread.Abort();
+			viewerThread.Abort();
 			// Dispatcher.Run starts a message loop on this thread and does not return until its
 			// dispatcher shuts down.
 			System.Windows.Threading.Dispatcher.Run();

@@ -39,11 +39,6 @@ namespace MELVANOR
             }
         }
 
-        private MainWindow dc
-        {
-            get { return this; }
-        }
-
         internal SettingsWindow settings;
         internal AmplifierSetup config;
         #endregion
