@@ -498,7 +498,7 @@ namespace MELVANOR
             var item = (MenuItem)sender;
             switch (Convert.ToByte(item.Tag))
             {
-                case (byte)0:  //Load File
+                case MenuItems.open:  //Load File
                     OpenFileDialog openFileDialog = new OpenFileDialog();
                     openFileDialog.Filter = "Configuration File (*.CFG) | *.CFG";
                     openFileDialog.DefaultExt = "CFG";
@@ -509,24 +509,24 @@ namespace MELVANOR
                         LoadFileToAmp(openFileDialog.FileName);
                     }
                     break;
-                case (byte)1: //Save File
+                case MenuItems.save: //Save File
                     if (saveText == "" || saveText == null)
                     {
                         OpenSaveFileDialog();
                     }
                     WriteSaveFile(saveText);
                     break;
-                case (byte)2:  //Save As
+                case MenuItems.saveAs:  //Save As
                     OpenSaveFileDialog();
                     WriteSaveFile(saveText);
                     break;
-                case (byte)3:  //Configure Amplifier
+                case MenuItems.config:  //Configure Amplifier
                     RunConfigureAmplifier();
                     break;
-                case (byte)4:  //Exit Melvanor
+                case MenuItems.exit:  //Exit Melvanor
                     Close();
                     break;
-                case (byte)5:  //USB Run Mode
+                case MenuItems.search:  //USB Run Mode
                     bootloaderModeActive = false;
                     if(changesMade && !MessageBoxWrapper.IsOpen)
                     {
@@ -542,7 +542,7 @@ namespace MELVANOR
                     }
                     USBInit();
                     break;
-                case (byte)6:  //USB Bootloader mode  
+                case MenuItems.update:  //USB Bootloader mode  
                     bootloaderModeActive = true;
                     cmboAmpList.Visibility = Visibility.Hidden;
                     if(Title.Contains("Bootloader Mode"))
@@ -591,7 +591,7 @@ namespace MELVANOR
                         }
                     }
                     break;
-                case (byte)7:  //Factory Defaults
+                case MenuItems.factoryReset:  //Factory Defaults
                     if (!MessageBoxWrapper.IsOpen)
                     {
                         MessageBoxResult reset = MessageBoxWrapper.Show(window, "This will erase all settings on the amplifier.\n\nAre you really, REALLY sure you want to do that?", "Factory Reset?", MessageBoxButton.YesNo);
@@ -614,13 +614,13 @@ namespace MELVANOR
                         }
                     }
                     break;
-                case (byte)8:  //Settings
+                case MenuItems.settings:  //Settings
                     SettingsMenu();
                     break;
-                case (byte)9://Help
+                case MenuItems.helpContent://Help
                     Process.Start(AppDomain.CurrentDomain.BaseDirectory + @"\MelvanorHelp.chm");
                     break;
-                case (byte)10:  //About
+                case MenuItems.helpAbout:  //About
                     new AboutMelvanor(this).ShowDialog(); //owner
                     break;
             }
@@ -633,7 +633,7 @@ namespace MELVANOR
             if(selected.Tag == null){ return; }
             switch (Convert.ToByte(selected.Tag))
             {
-                case (byte)0: //Reset Channel
+                case ContextMenuItems.resetAll: //Reset Channel
                     BackgroundWorker workerReset = new BackgroundWorker();
                     foreach(var slider in grdEqSliders.Children)
                     {
@@ -700,7 +700,7 @@ namespace MELVANOR
                     };
                     workerReset.RunWorkerAsync();
                     break;
-                case (byte)1://EQ
+                case ContextMenuItems.resetEQ://EQ
                     SendResetEQ(activeSerialNumber, activeChannel);
                     foreach(var slider in grdEqSliders.Children)
                     {
@@ -708,7 +708,7 @@ namespace MELVANOR
                         temp.Value = 0;
                     }
                     break;
-                case (byte)2://Level
+                case ContextMenuItems.resetLevel://Level
                     var group = grdLevel.Children.OfType<Slider>();
                     foreach (var slider in group)
                     {
@@ -716,7 +716,7 @@ namespace MELVANOR
                         temp.Value = 0;
                     }
                     break;
-                case (byte)3://High
+                case ContextMenuItems.resetHighPass://High
                     rdoHighPassButterworth.IsChecked = true;
                     highPassFreq.Value = highPassFreq.DefaultValue;
                     CrossoverFreqValueValidated(highPassFreq);
@@ -726,13 +726,13 @@ namespace MELVANOR
                     }
                     else cmboHighPassSlope.SelectedIndex = 0;
                     break;
-                case (byte)4://Low
+                case ContextMenuItems.resetLowPass://Low
                     cmboLowPassSlope.SelectedIndex = 0;
                     lowPassFreq.Value = lowPassFreq.DefaultValue;
                     CrossoverFreqValueValidated(lowPassFreq);
                     rdoLowPassButterworth.IsChecked = true;
                     break;
-                case (byte)6://Delay
+                case ContextMenuItems.resetDelay://Delay
                     loadingFile = true;
                     var upDownGroup = grdDelay.Children.OfType<DoubleUpDown>();
                     foreach (var upDown in upDownGroup)
@@ -742,10 +742,10 @@ namespace MELVANOR
                     }
                     loadingFile = false;
                     break;
-                case (byte)5://Compression
+                case ContextMenuItems.resetCompression://Compression
                     CompressionReset();
                     break;
-                case (byte)7://I/O mixer
+                case ContextMenuItems.resetMixer://I/O mixer
                     ResetInputMixer();
                     SendResetInputMixer();
                     break;
